@@ -9,46 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 namespace ClipStock {
-public class Currency {
-  public string Code;
-  public string Name;
-  public int Decimals;
-  public bool Shopee; // Shopee で使われる 11 通貨
-
-  static Currency C(string code, string name, int dec, bool shopee) {
-    return new Currency { Code = code, Name = name, Decimals = dec, Shopee = shopee };
-  }
-
-  // Shopee の 11 通貨を先頭に、その他の主要通貨を後ろに並べる
-  public static readonly Currency[] All = new Currency[] {
-    C("SGD", "シンガポールドル", 2, true),
-    C("MYR", "マレーシアリンギット", 2, true),
-    C("THB", "タイバーツ", 2, true),
-    C("PHP", "フィリピンペソ", 2, true),
-    C("VND", "ベトナムドン", 0, true),
-    C("IDR", "インドネシアルピア", 0, true),
-    C("TWD", "台湾ドル", 0, true),
-    C("BRL", "ブラジルレアル", 2, true),
-    C("MXN", "メキシコペソ", 2, true),
-    C("CLP", "チリペソ", 0, true),
-    C("COP", "コロンビアペソ", 0, true),
-    C("USD", "米ドル", 2, false),
-    C("EUR", "ユーロ", 2, false),
-    C("GBP", "英ポンド", 2, false),
-    C("CNY", "人民元", 2, false),
-    C("KRW", "韓国ウォン", 0, false),
-    C("HKD", "香港ドル", 2, false),
-    C("AUD", "豪ドル", 2, false),
-    C("CAD", "カナダドル", 2, false),
-    C("CHF", "スイスフラン", 2, false),
-  };
-
-  public static Currency Find(string code) {
-    foreach (Currency c in All) if (c.Code == code) return c;
-    return null;
-  }
-}
-
 // レートの取得と換算。日本円（JPY）を基準にした各通貨の値は
 // open.er-api.com から取る。
 // 取れない／怪しいときは換算しない。
@@ -174,6 +134,13 @@ public static class RateService {
     Fraction v = toForeign ? amount * perYenRate : amount / perYenRate;
     // The fee multiplies the result by 1 + fee/100. For example, -3 gives 0.97 and 5 gives 1.05.
     return v * (Fraction.FromInt(1) + feePercent / Fraction.FromInt(100));
+  }
+
+  // 手数料（%）を換算結果に当てる。円→外貨は ÷(1−%)（手数料を引かれても結果が残る売値）、
+  // 外貨→円は ×(1−%)（手数料を引いたあとの受取額）。
+  public static Fraction ApplyFee(Fraction converted, Fraction feePercent, bool toForeign) {
+    Fraction keep = Fraction.FromInt(1) - feePercent / Fraction.FromInt(100);
+    return toForeign ? converted / keep : converted * keep;
   }
 
   // decimals 桁に四捨五入して 10 進で返す（末尾の 0 は捨てない）

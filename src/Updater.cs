@@ -372,9 +372,6 @@ namespace ClipStock
         }
     }
 
-    // 0=貼り付け 1=コピー 2=追記
-    public enum ExecMode { Paste = 0, Copy = 1, Append = 2 }
-
     // 更新情報の署名を確かめる公開鍵
     internal static class UpdateKey
     {
