@@ -1,5 +1,5 @@
 using System;
-using System.Threading;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace ClipStock
@@ -12,15 +12,15 @@ namespace ClipStock
     {
         /// <summary>Broadcast to the running instance; WParam carries the command code.</summary>
         public static readonly int ShowMessage = Native.RegisterWindowMessage("ClipStock_Show_" + Environment.UserName);
-        static Mutex mutex;
+        /// <summary>The per-user instance mutex, held until the program ends or restarts.</summary>
+        static IntPtr mutex;
 
         [STAThread]
         static void Main(string[] args)
         {
             int cmd = CommandOf(args);
-            bool first;
-            mutex = new Mutex(true, "ClipStock_Instance_" + Environment.UserName, out first);
-            if (!first)
+            mutex = Native.CreateMutex(IntPtr.Zero, true, "ClipStock_Instance_" + Environment.UserName);
+            if (Marshal.GetLastWin32Error() == Native.ERROR_ALREADY_EXISTS)
             {
                 Native.PostMessage((IntPtr)Native.HWND_BROADCAST, ShowMessage, (IntPtr)cmd, IntPtr.Zero);
                 return;
@@ -47,10 +47,10 @@ namespace ClipStock
         /// <summary>Lets a restarted copy take over before this process has ended.</summary>
         public static void ReleaseMutex()
         {
-            if (mutex == null) return;
-            try { mutex.ReleaseMutex(); } catch (ApplicationException) { }
-            mutex.Dispose();
-            mutex = null;
+            if (mutex == IntPtr.Zero) return;
+            Native.ReleaseMutex(mutex);
+            Native.CloseHandle(mutex);
+            mutex = IntPtr.Zero;
         }
     }
 }
