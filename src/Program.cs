@@ -31,7 +31,13 @@ namespace ClipStock
             Application.SetCompatibleTextRenderingDefault(false);
             MainForm main = new MainForm();
             main.BeginStartCommand(cmd);
-            Application.Run(main);
+            // The form stays hidden in the tray, so it may never load. Mono fires WinForms timers
+            // only once the loop's main form has loaded, so the loop runs without one and ends
+            // when the form closes.
+            ApplicationContext context = new ApplicationContext();
+            main.FormClosed += delegate { context.ExitThread(); };
+            main.Show();
+            Application.Run(context);
             ReleaseMutex();
         }
 
