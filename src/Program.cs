@@ -8,7 +8,7 @@ namespace ClipStock
     /// Starts one instance per user. A second start hands its command code to the running one
     /// (MainForm.RunCommand) and ends; the first start runs the code itself once it is ready.
     /// </summary>
-    static class Program
+    public static class Program
     {
         /// <summary>Broadcast to the running instance; WParam carries the command code.</summary>
         public static readonly int ShowMessage = Native.RegisterWindowMessage("ClipStock_Show_" + Environment.UserName);
