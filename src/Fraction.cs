@@ -13,7 +13,7 @@ namespace ClipStock
         public Fraction(BigInteger num, BigInteger den)
         {
             // A zero denominator raises the calculator's own error rather than a divide exception.
-            if (den.IsZero) throw new CalcException("0では割れません");
+            if (den.IsZero) throw new CalcException(Lang.T("0では割れません"));
             // The sign is kept in the numerator so Den is always positive.
             if (den.Sign < 0) { num = -num; den = -den; }
             BigInteger g = BigInteger.GreatestCommonDivisor(BigInteger.Abs(num), den);
@@ -32,7 +32,7 @@ namespace ClipStock
         public static Fraction operator *(Fraction a, Fraction b) { return new Fraction(a.Num * b.Num, a.Den * b.Den); }
         public static Fraction operator /(Fraction a, Fraction b)
         {
-            if (b.Num.IsZero) throw new CalcException("0では割れません");
+            if (b.Num.IsZero) throw new CalcException(Lang.T("0では割れません"));
             return new Fraction(a.Num * b.Den, a.Den * b.Num);
         }
         public static Fraction operator -(Fraction a) { return new Fraction(-a.Num, a.Den); }
