@@ -328,6 +328,8 @@ namespace ClipStock
             { "豪ドル", "Australian dollar" },
             { "カナダドル", "Canadian dollar" },
             { "スイスフラン", "Swiss franc" },
+            { "はい", "Yes" },
+            { "いいえ", "No" },
             { "保存", "Save" },
             { "この設定ではじめる", "Start with these settings" },
             { "この時点に戻す", "Restore to this point" },
