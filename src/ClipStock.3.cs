@@ -421,12 +421,12 @@ namespace ClipStock
                 // the backup's version over newer edits.
                 foreach (var g in backup.Groups) { g.Updated = t; bg.Add(g.Id); }
                 foreach (var s in backup.Snippets) { s.Updated = t; bs.Add(s.Id); }
+                // Runs while Db still holds the state before the restore.
+                ManualBackup(); // 戻す前の状態も保管（復旧手段を必ず残す）
                 // Current items missing from the backup become tombstones instead of being
                 // dropped, so a merge with a copy elsewhere does not bring them back.
                 foreach (var g in Db.Groups) if (!bg.Contains(g.Id)) { g.Deleted = true; g.Updated = t; backup.Groups.Add(g); }
                 foreach (var s in Db.Snippets) if (!bs.Contains(s.Id)) { s.Deleted = true; s.Updated = t; backup.Snippets.Add(s); }
-                // Runs while Db still holds the state before the restore.
-                ManualBackup(); // 戻す前の状態も保管（復旧手段を必ず残す）
                 Db = backup;
                 Db.Normalize();
                 // Current stamp is taken as seen, so SaveInternal does not merge the file it is

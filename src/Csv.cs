@@ -101,17 +101,17 @@ namespace ClipStock
             if (rows.Count == 0) return null;
             // Defaults with no header: column 0 is the group, column 1 the body, and there is no
             // title.
-            int iG = 0, iT = -1, iB = 1;
+            int iG = 0, iT = -1, iB = 1, hG = -1;
             var hdr = rows[0];
             bool hasHeader = false;
             for (int i = 0; i < hdr.Count; i++)
             {
                 var h = hdr[i].Trim().ToLowerInvariant();
-                if (h == "グループ" || h == "グループ名" || h == "タブ" || h == "タブ名" || h == "group" || h == "tab") { iG = i; hasHeader = true; }
+                if (h == "グループ" || h == "グループ名" || h == "タブ" || h == "タブ名" || h == "group" || h == "tab") { hG = i; hasHeader = true; }
                 else if (h == "タイトル" || h == "ラベル" || h == "メモ" || h == "title" || h == "name") { iT = i; hasHeader = true; }
                 else if (h == "本文" || h == "定型文" || h == "内容" || h == "body" || h == "text") { iB = i; hasHeader = true; }
             }
-            if (hasHeader) rows.RemoveAt(0);
+            if (hasHeader) { rows.RemoveAt(0); iG = hG; }
             else
             {
                 int maxCols = 0;
