@@ -154,7 +154,7 @@ namespace ClipStock
             }
             dragIndex = -1;
             if (h == -2) { if (AddClicked != null) AddClicked(); }
-            else if (h >= 0) { if (TabSelected != null) TabSelected(h); }
+            else if (h >= 0 && !IsRenaming) { if (TabSelected != null) TabSelected(h); }
         }
 
         protected override void OnMouseDoubleClick(MouseEventArgs e)
