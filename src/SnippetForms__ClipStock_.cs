@@ -330,7 +330,7 @@ namespace ClipStock
                     Directory.CreateDirectory(main.Snips.ImageDir);
                     foreach (System.IO.Compression.ZipArchiveEntry e in z.Entries)
                     {
-                        if (!e.FullName.StartsWith("定型文/images/")) continue;
+                        if (!e.FullName.StartsWith(Lang.T("定型文/images/"))) continue;
                         string n = e.Name;
                         // Only entries whose file name passes Util.IsSafeFileName are written into
                         // ImageDir.
