@@ -82,12 +82,12 @@ namespace ClipStock
         private static string ReadyExe { get { return Path.Combine(Dir, "ClipStock.new.exe"); } }
         private static string ReadyInfo { get { return Path.Combine(Dir, "ready.json"); } }
 
-        // 1.5.3 より新しいか
+        // いまの版（MainForm.Version）より新しいか
         public static bool NewerThanCurrent(string v)
         {
             Version nv, cv;
             // An unparsable version string is never considered newer.
-            return Version.TryParse(v, out nv) && Version.TryParse("1.5.3", out cv) && nv > cv;
+            return Version.TryParse(v, out nv) && Version.TryParse(MainForm.Version, out cv) && nv > cv;
         }
 
         // ------------------------------------------------------------
