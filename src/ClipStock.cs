@@ -281,6 +281,7 @@ namespace ClipStock
             monitorPaused = S.PauseOnStart;
             syncTimer.Start();
             fgTimer.Start();
+            Updater.CleanupOld();
             RateService.LoadCache();
             calcPanel.RefreshRates();
             if (S.RateEnabled) StartRateFetch(false);
