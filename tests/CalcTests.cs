@@ -207,6 +207,7 @@ namespace ClipStock.Tests
         }
     }
 
+    [Collection("CLIPSTOCK_HOME")]
     public class RateCacheTests
     {
         const string Rates = "{\"result\":\"success\",\"base_code\":\"JPY\",\"time_last_update_unix\":1767225600,\"rates\":{"
@@ -259,6 +260,7 @@ namespace ClipStock.Tests
         }
     }
 
+    [Collection("CLIPSTOCK_HOME")]
     public class SaleFeedTests
     {
         static readonly DateTime Now = new DateTime(2026, 6, 10, 3, 0, 0, DateTimeKind.Utc);   // 12:00 JST
@@ -316,6 +318,7 @@ namespace ClipStock.Tests
         }
     }
 
+    [Collection("CLIPSTOCK_HOME")]
     public class UpdaterTests
     {
         static string Info(string key, object value)
