@@ -1,0 +1,362 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using ClipStock;
+using Xunit;
+
+namespace ClipStock.Tests
+{
+    public class HistoryStoreTests
+    {
+        static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "cs-hist-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        static Bitmap Pic(Color c)
+        {
+            var b = new Bitmap(4, 3);
+            using (var g = Graphics.FromImage(b)) g.Clear(c);
+            return b;
+        }
+
+        [Fact]
+        public void TextKeepsNewestFirstWithinTheMaximumAndSurvivesReload()
+        {
+            string dir = TempDir();
+            var h = new HistoryStore(dir);
+            h.Load();
+            for (int i = 1; i <= 12; i++) h.AddText("t" + i, "xclip", 10);
+            h.AddText("t5", "xclip", 10);   // a repeat moves to the top, not in twice
+            h.Save();
+            var again = new HistoryStore(dir);
+            again.Load();
+            Assert.Equal(new[] { "t5", "t12", "t11", "t10", "t9", "t8", "t7", "t6", "t4", "t3" },
+                again.Db.Items.Select(x => x.Text).ToArray());
+        }
+
+        [Fact]
+        public void DamagedFileFallsBackToBakButClearedHistoryStaysCleared()
+        {
+            string dir = TempDir();
+            var h = new HistoryStore(dir);
+            h.AddText("a", "", 10); h.Save();
+            h.AddText("b", "", 10); h.Save();   // history.json.bak now holds "a"
+            File.WriteAllText(h.MainPath, "{broken");
+            var r = new HistoryStore(dir);
+            r.Load();
+            Assert.Equal("a", r.Db.Items.Single().Text);
+            r.Clear(false);
+            r.SaveAndPurge();
+            File.WriteAllText(r.MainPath, "{broken");
+            var c = new HistoryStore(dir);
+            c.Load();
+            Assert.Empty(c.Db.Items);
+        }
+
+        [Fact]
+        public void ImagesAreStoredOnceTrimmedToTheImageLimitAndDroppedWhenTheirFileIsGone()
+        {
+            string dir = TempDir();
+            var h = new HistoryStore(dir);
+            HistoryItem red = h.AddImage(Pic(Color.Red), "a.png", 100, 2);
+            Assert.Same(red, h.AddImage(Pic(Color.Red), "", 100, 2));
+            HistoryItem green = h.AddImage(Pic(Color.Green), "", 100, 2);
+            HistoryItem text = h.AddText("text", "", 100);
+            HistoryItem blue = h.AddImage(Pic(Color.Blue), "", 100, 2);
+            Assert.Equal(new[] { blue, text, green }, h.Db.Items);
+            Assert.False(File.Exists(h.ImagePath(red)));
+            Assert.Equal(2, Directory.GetFiles(h.ImageDir).Length);
+
+            h.Save();
+            File.Delete(h.ImagePath(green));
+            var r = new HistoryStore(dir);
+            r.Load();
+            Assert.Equal(new[] { blue.Id, text.Id }, r.Db.Items.Select(x => x.Id).ToArray());
+            r.Clear(true);
+            Assert.Equal(blue.Id, r.Db.Items.Single().Id);
+        }
+    }
+
+    public class FormatRuleTests
+    {
+        [Theory]
+        [InlineData(0, " \u3000a b\r\n", "a b")]
+        [InlineData(1, " a\r\nb\nc ", "abc")]
+        [InlineData(2, "\r\na\r\n \r\n\r\nb", "a\r\nb")]
+        [InlineData(3, "ＡＢ１　！～", "AB1 !~")]
+        [InlineData(4, "a\nb", "> a\n> b")]
+        public void DefaultRulesFormatText(int rule, string input, string expected)
+        {
+            Assert.Equal(expected, FormatRule.Defaults()[rule].Apply(input));
+        }
+
+        [Theory]
+        [InlineData("(", "x", "a(b", "a(b")]          // a bad pattern leaves the text as it was
+        [InlineData(",\\s*", "\\n", "a, b", "a\r\nb")] // \n in the replacement is a line break
+        public void FindAndReplace(string find, string replace, string input, string expected)
+        {
+            Assert.Equal(expected, new FormatRule { Find = find, Replace = replace }.Apply(input));
+        }
+    }
+
+    /// <summary>
+    /// The jobs as the program joins them: MainForm is started the way Program.Main starts it
+    /// (settings read from CLIPSTOCK_HOME, Show runs Startup and leaves it in the tray), on a thread
+    /// of its own with a WinForms message loop; copies come from another program (xclip).
+    /// </summary>
+    public class HistoryJobTests
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+        static void OnUi(Action<Func<Action<AppSettings>, MainForm>> body)
+        {
+            Exception err = null;
+            var started = new List<MainForm>();
+            Palette p = Theme.P;
+            float scale = Theme.Scale;
+            string home = Environment.GetEnvironmentVariable("CLIPSTOCK_HOME");
+            var t = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                string dir = Path.Combine(Path.GetTempPath(), "cs-job-" + Guid.NewGuid().ToString("N"));
+                try
+                {
+                    body(set =>
+                    {
+                        Environment.SetEnvironmentVariable("CLIPSTOCK_HOME", dir);
+                        var s = SettingsStore.Load();
+                        if (!s.FirstRunDone)
+                        {
+                            s.FirstRunDone = true; s.DataDir = Path.Combine(dir, "data");
+                            s.ShowSaleTicker = false; s.AutoUpdate = false; s.StartWithWindows = false;
+                            s.ExcludeApps = ""; s.AutoPaste = false; s.Hotkeys.Clear();
+                        }
+                        if (set != null) set(s);
+                        SettingsStore.Save(s);
+                        var f = new MainForm();
+                        f.Show();
+                        started.Add(f);
+                        return f;
+                    });
+                }
+                catch (Exception e) { err = e; }
+                foreach (var f in started)
+                    try { Call(f, "ExitAppNoQuit"); f.Dispose(); } catch { }
+            });
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            t.Join();
+            Theme.P = p; Theme.Scale = scale; Theme.InitFonts();
+            Environment.SetEnvironmentVariable("CLIPSTOCK_HOME", home);
+            if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
+        }
+
+        static object Call(object o, string name, params object[] args)
+        {
+            return o.GetType().GetMethod(name, Any).Invoke(o, args);
+        }
+
+        static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, Any).GetValue(o);
+        }
+
+        static bool Key(MainForm f, Keys k)
+        {
+            var m = new Message();
+            return (bool)Call(f, "ProcessCmdKey", m, k);
+        }
+
+        static void Pump(Func<bool> done, int ms = 4000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(15); }
+            Application.DoEvents();
+        }
+
+        /// <summary>Copies in another program and waits until the program has read it.</summary>
+        static void Copy(MainForm f, string text, string target = null)
+        {
+            var h = f.Hist.Db.Items;
+            string before = h.Count > 0 ? h[0].Id + h[0].Time : "";
+            var psi = new ProcessStartInfo("xclip", "-selection clipboard" + (target != null ? " -t " + target : ""))
+            { UseShellExecute = false, RedirectStandardInput = true };
+            using (var p = Process.Start(psi))
+            {
+                p.StandardInput.Write(text);
+                p.StandardInput.Close();
+                p.WaitForExit();
+            }
+            Pump(() => h.Count > 0 && h[0].Id + h[0].Time != before, 1500);
+        }
+
+        static string Clip()
+        {
+            string s = "";
+            Pump(() => { try { s = Clipboard.GetText(); } catch { } return true; });
+            return s;
+        }
+
+        static List<string> Rows(MainForm f)
+        {
+            return Field<ClipList>(f, "list").Rows.Select(r => r.Text).ToList();
+        }
+
+        [Fact]
+        public void Job2_CopiedTextIsListedFirstAndSurvivesARestart()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                Copy(f, "first");
+                Copy(f, "second");
+                f.ShowMain(true);
+                Assert.Equal(new[] { "second", "first" }, Rows(f));
+                Call(f, "ExitAppNoQuit");
+                MainForm again = start(null);
+                again.ShowMain(true);
+                Assert.Equal(new[] { "second", "first" }, Rows(again));
+            });
+        }
+
+        [Theory]
+        [InlineData("", "", null, true)]
+        [InlineData("note, XCLIP", "", null, false)]        // excluded app: the owner is xclip
+        [InlineData("", "pass\nsecret", null, false)]       // excluded word, one a line
+        [InlineData("", "", "Clipboard Viewer Ignore", false)]
+        public void SkipRules(string apps, string words, string target, bool recorded)
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(s => { s.ExcludeApps = apps; s.ExcludeWords = words.Replace("\\n", "\r\n"); });
+                Copy(f, "my secret text", target);
+                Assert.Equal(recorded, f.Hist.Db.Items.Any(h => h.Text == "my secret text"));
+            });
+        }
+
+        [Fact]
+        public void Job2_MaximumCountIsKept()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(s => s.MaxHistory = 3);   // never below 10
+                for (int i = 0; i < 11; i++) f.Hist.AddText("x" + i, "", 100);
+                Copy(f, "new");
+                Assert.Equal(10, f.Hist.Db.Items.Count);
+                Assert.Equal("new", f.Hist.Db.Items[0].Text);
+            });
+        }
+
+        [Theory]
+        [InlineData("fifo", "A", "B")]
+        [InlineData("lifo", "B", "A")]
+        public void Job6_QueuePasteAdvancesOnEachCtrlV(string mode, string first, string next)
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                Call(f, "SetQueueMode", mode);
+                Copy(f, "A");
+                Copy(f, "B");
+                Assert.Equal(first, Clip());
+                var hk = Field<HotkeyManager>(f, "hotkeys");
+                Call(hk, "RaisePaste");   // the user's Ctrl+V, as the keyboard hook reports it
+                Pump(() => Clip() == next, 2000);
+                Assert.Equal(next, Clip());
+            });
+        }
+
+        [Fact]
+        public void Job6_ConcatJoinsCopiesAndKeepsTheJoinedText()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                Call(f, "SetConcat", true);
+                Copy(f, "A");
+                Copy(f, "B");
+                Assert.Equal("A\r\nB", Clip());
+                Call(f, "SetConcat", false);
+                Assert.Equal("A\r\nB", f.Hist.Db.Items[0].Text);
+            });
+        }
+
+        [Fact]
+        public void Job7_AutoFormatOnCopyAndPasteFormatted()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(s => s.AutoFormat = s.FormatRules[1].Name);   // remove line breaks
+                Copy(f, " a\nb ");
+                Assert.Equal("ab", f.Hist.Db.Items[0].Text);
+                Assert.Equal("ab", Clip());
+                f.PasteFormatted(f.Hist.AddText("x\ny", "", 100), f.S.FormatRules[4], ExecMode.Copy);
+                Assert.Equal("> x\n> y", Clip());
+            });
+        }
+
+        [Fact]
+        public void Job4_NumberKeyAndCtrlEnterDeliverTheEntry()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);   // copy only, hide after paste
+                Copy(f, "one");
+                Copy(f, "two");
+                f.ShowMain(true);
+                Key(f, Keys.D2);
+                Assert.Equal("one", Clip());
+                Assert.False(f.Visible);
+                f.ShowMain(true);
+                Key(f, Keys.Control | Keys.Enter);   // append the selected entry
+                Assert.Equal("one\r\ntwo", Clip());
+            });
+        }
+
+        [Fact]
+        public void Job5_SearchMarkAndPasteTheMarked()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                foreach (string t in new[] { "apple", "banana", "blueberry" }) Copy(f, t);
+                f.ShowMain(true);
+                Key(f, Keys.Control | Keys.F);
+                Field<TextBox>(f, "search").Text = "b";
+                Assert.Equal(new[] { "blueberry", "banana" }, Rows(f));
+                Key(f, Keys.Down);
+                Key(f, Keys.Space);
+                Key(f, Keys.Up);
+                Key(f, Keys.Space);
+                Key(f, Keys.Enter);
+                Assert.Equal("blueberry\r\nbanana", Clip());
+                Key(f, Keys.Escape);
+                Key(f, Keys.Delete);
+                Assert.Equal(new[] { "banana", "apple" }, f.Hist.Db.Items.Select(h => h.Text).ToArray());
+            });
+        }
+
+        [Fact]
+        public void Job17_MonitorWindowShowsEachCopy()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                Call(f, "ShowMonitor");
+                Copy(f, "watched");
+                var monitor = Field<MonitorForm>(f, "monitor");
+                Assert.Equal("watched", Field<TextBox>(monitor, "text").Text);
+            });
+        }
+    }
+}
