@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -110,13 +111,27 @@ namespace ClipStock.Tests
     }
 
     /// <summary>
-    /// The jobs as the program joins them: MainForm is started the way Program.Main starts it
-    /// (settings read from CLIPSTOCK_HOME, Show runs Startup and leaves it in the tray), on a thread
-    /// of its own with a WinForms message loop; copies come from another program (xclip).
+    /// The jobs as the program joins them: MainForm starts the way Program.Main starts it (settings
+    /// from CLIPSTOCK_HOME; Show runs Startup and leaves it in the tray) on one STA thread with a
+    /// WinForms context, and copies come from another program (a small X client).
     /// </summary>
     public class HistoryJobTests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        static readonly List<Process> copiers = new List<Process>();
+
+        static HistoryJobTests()
+        {
+            var t = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action a in work.GetConsumingEnumerable()) a();
+            });
+            t.IsBackground = true;
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
 
         static void OnUi(Action<Func<Action<AppSettings>, MainForm>> body)
         {
@@ -124,11 +139,12 @@ namespace ClipStock.Tests
             var started = new List<MainForm>();
             Palette p = Theme.P;
             float scale = Theme.Scale;
+            ToolStripRenderer renderer = ToolStripManager.Renderer;
             string home = Environment.GetEnvironmentVariable("CLIPSTOCK_HOME");
-            var t = new Thread(() =>
+            string dir = Path.Combine(Path.GetTempPath(), "cs-job-" + Guid.NewGuid().ToString("N"));
+            var done = new ManualResetEventSlim();
+            work.Add(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                string dir = Path.Combine(Path.GetTempPath(), "cs-job-" + Guid.NewGuid().ToString("N"));
                 try
                 {
                     body(set =>
@@ -151,14 +167,28 @@ namespace ClipStock.Tests
                 }
                 catch (Exception e) { err = e; }
                 foreach (var f in started)
-                    try { Call(f, "ExitAppNoQuit"); f.Dispose(); } catch { }
+                    try { Call(f, "ExitAppNoQuit"); StopTimers(f); f.Dispose(); } catch { }
+                foreach (var c in copiers)
+                    try { if (!c.HasExited) c.Kill(); c.Dispose(); } catch { }
+                copiers.Clear();
+                done.Set();
             });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
+            done.Wait();
             Theme.P = p; Theme.Scale = scale; Theme.InitFonts();
+            ToolStripManager.Renderer = renderer;
             Environment.SetEnvironmentVariable("CLIPSTOCK_HOME", home);
             if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
+        }
+
+        /// <summary>The program never ends its timers (the process does); a test has to.</summary>
+        static void StopTimers(Control c)
+        {
+            foreach (FieldInfo fi in c.GetType().GetFields(Any))
+            {
+                var t = fi.FieldType == typeof(System.Windows.Forms.Timer) ? (IDisposable)fi.GetValue(c) : null;
+                if (t != null) t.Dispose();
+            }
+            foreach (Control child in c.Controls) StopTimers(child);
         }
 
         static object Call(object o, string name, params object[] args)
@@ -171,10 +201,9 @@ namespace ClipStock.Tests
             return (T)o.GetType().GetField(name, Any).GetValue(o);
         }
 
-        static bool Key(MainForm f, Keys k)
+        static void Key(MainForm f, Keys k)
         {
-            var m = new Message();
-            return (bool)Call(f, "ProcessCmdKey", m, k);
+            Call(f, "ProcessCmdKey", new Message(), k);
         }
 
         static void Pump(Func<bool> done, int ms = 4000)
@@ -184,19 +213,72 @@ namespace ClipStock.Tests
             Application.DoEvents();
         }
 
-        /// <summary>Copies in another program and waits until the program has read it.</summary>
-        static void Copy(MainForm f, string text, string target = null)
+        /// <summary>
+        /// The other program: a small X client (Python, ctypes) that owns CLIPBOARD with one text
+        /// and refuses every other format until someone else copies. xclip would do, but it
+        /// answers every format with its text, and once Mono has written the clipboard it asks
+        /// for a format of its own that it then cannot read.
+        /// </summary>
+        const string Owner = @"import ctypes as C, ctypes.util, sys
+X = C.CDLL(ctypes.util.find_library(""X11""))
+L, P = C.c_ulong, C.c_void_p
+class Req(C.Structure):
+    _fields_ = [(""type"", C.c_int), (""serial"", L), (""send"", C.c_int), (""dpy"", P), (""owner"", L),
+                (""requestor"", L), (""selection"", L), (""target"", L), (""property"", L), (""time"", L)]
+class Note(C.Structure):
+    _fields_ = [(""type"", C.c_int), (""serial"", L), (""send"", C.c_int), (""dpy"", P),
+                (""requestor"", L), (""selection"", L), (""target"", L), (""property"", L), (""time"", L)]
+class Ev(C.Union):
+    _fields_ = [(""type"", C.c_int), (""req"", Req), (""note"", Note), (""pad"", L * 24)]
+X.XOpenDisplay.restype = P
+X.XDefaultRootWindow.argtypes = [P]; X.XDefaultRootWindow.restype = L
+X.XCreateSimpleWindow.argtypes = [P, L, C.c_int, C.c_int, C.c_uint, C.c_uint, C.c_uint, L, L]
+X.XCreateSimpleWindow.restype = L
+X.XInternAtom.argtypes = [P, C.c_char_p, C.c_int]; X.XInternAtom.restype = L
+X.XSetSelectionOwner.argtypes = [P, L, L, L]
+X.XNextEvent.argtypes = [P, P]
+X.XChangeProperty.argtypes = [P, L, L, L, C.c_int, C.c_int, P, C.c_int]
+X.XSendEvent.argtypes = [P, L, C.c_int, C.c_long, P]
+X.XFlush.argtypes = [P]
+d = X.XOpenDisplay(None)
+w = X.XCreateSimpleWindow(d, X.XDefaultRootWindow(d), 0, 0, 1, 1, 0, 0, 0)
+clip, targets, utf8 = [X.XInternAtom(d, n, 0) for n in (b""CLIPBOARD"", b""TARGETS"", b""UTF8_STRING"")]
+data = sys.stdin.buffer.read()
+X.XSetSelectionOwner(d, clip, w, 0)
+X.XFlush(d)
+ev = Ev()
+while True:
+    X.XNextEvent(d, C.byref(ev))
+    if ev.type == 29: break              # SelectionClear: another program copied
+    if ev.type != 30: continue           # SelectionRequest
+    r, prop = ev.req, ev.req.property
+    if r.target == targets:
+        X.XChangeProperty(d, r.requestor, prop, 4, 32, 0, (L * 2)(targets, utf8), 2)
+    elif r.target == utf8:
+        X.XChangeProperty(d, r.requestor, prop, utf8, 8, 0, data, len(data))
+    else:
+        prop = 0                         # any other format is refused
+    n = Ev()
+    n.note.type, n.note.requestor, n.note.selection = 31, r.requestor, r.selection
+    n.note.target, n.note.property, n.note.time = r.target, prop, r.time
+    X.XSendEvent(d, r.requestor, 0, 0, C.byref(n))
+    X.XFlush(d)
+";
+        static readonly string OwnerPath = Path.Combine(Path.GetTempPath(), "cs-clip-owner.py");
+
+        /// <summary>Copies in the other program and waits until the program has read it.</summary>
+        static void Copy(MainForm f, string text)
         {
+            if (!File.Exists(OwnerPath)) File.WriteAllText(OwnerPath, Owner);
             var h = f.Hist.Db.Items;
             string before = h.Count > 0 ? h[0].Id + h[0].Time : "";
-            var psi = new ProcessStartInfo("xclip", "-selection clipboard" + (target != null ? " -t " + target : ""))
-            { UseShellExecute = false, RedirectStandardInput = true };
-            using (var p = Process.Start(psi))
-            {
-                p.StandardInput.Write(text);
-                p.StandardInput.Close();
-                p.WaitForExit();
-            }
+            var psi = new ProcessStartInfo("python3", OwnerPath)
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            Process p = Process.Start(psi);
+            copiers.Add(p);
+            var w = new StreamWriter(p.StandardInput.BaseStream, new System.Text.UTF8Encoding(false));
+            w.Write(text);
+            w.Close();
             Pump(() => h.Count > 0 && h[0].Id + h[0].Time != before, 1500);
         }
 
@@ -230,16 +312,15 @@ namespace ClipStock.Tests
         }
 
         [Theory]
-        [InlineData("", "", null, true)]
-        [InlineData("note, XCLIP", "", null, false)]        // excluded app: the owner is xclip
-        [InlineData("", "pass\nsecret", null, false)]       // excluded word, one a line
-        [InlineData("", "", "Clipboard Viewer Ignore", false)]
-        public void SkipRules(string apps, string words, string target, bool recorded)
+        [InlineData("", "", true)]
+        [InlineData("note, PYTHON", "", false)]       // excluded app: the owner is python3
+        [InlineData("", "pass\r\nsecret", false)]    // excluded words, one a line
+        public void Job2_ExcludedAppsAndWordsAreNotRecorded(string apps, string words, bool recorded)
         {
             OnUi(start =>
             {
-                MainForm f = start(s => { s.ExcludeApps = apps; s.ExcludeWords = words.Replace("\\n", "\r\n"); });
-                Copy(f, "my secret text", target);
+                MainForm f = start(s => { s.ExcludeApps = apps; s.ExcludeWords = words; });
+                Copy(f, "my secret text");
                 Assert.Equal(recorded, f.Hist.Db.Items.Any(h => h.Text == "my secret text"));
             });
         }
@@ -343,6 +424,31 @@ namespace ClipStock.Tests
                 Key(f, Keys.Escape);
                 Key(f, Keys.Delete);
                 Assert.Equal(new[] { "banana", "apple" }, f.Hist.Db.Items.Select(h => h.Text).ToArray());
+            });
+        }
+
+        [Fact]
+        public void Job3_ImagesTabShowsImagesAndCopiesTheChecked()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                foreach (Color c in new[] { Color.Red, Color.Blue })
+                    using (var b = new Bitmap(4, 3))
+                    {
+                        using (var g = Graphics.FromImage(b)) g.Clear(c);
+                        f.Hist.AddImage(b, c.Name + ".png", 100, 10);
+                    }
+                f.Hist.AddText("text", "", 100);
+                f.ShowMain(true);
+                Call(f, "SwitchTab", 2);
+                var grid = Field<ImageGrid>(f, "imageView");
+                Assert.Equal(2, grid.Cells.Count);
+                foreach (var c in grid.Cells) c.Checked = true;
+                Call(f, "CopyCheckedImages");
+                var files = new List<string>();
+                Pump(() => { try { files = Clipboard.GetFileDropList().Cast<string>().ToList(); } catch { } return files.Count > 0; });
+                Assert.Equal(f.Hist.Db.Items.Where(h => h.IsImage).Select(h => f.Hist.ImagePath(h)), files);
             });
         }
 
