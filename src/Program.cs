@@ -1,5 +1,5 @@
 using System;
-using System.Threading;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace ClipStock
@@ -12,15 +12,15 @@ namespace ClipStock
     {
         /// <summary>Broadcast to the running instance; WParam carries the command code.</summary>
         public static readonly int ShowMessage = Native.RegisterWindowMessage("ClipStock_Show_" + Environment.UserName);
-        static Mutex mutex;
+        /// <summary>The per-user instance mutex, held until the program ends or restarts.</summary>
+        static IntPtr mutex;
 
         [STAThread]
         static void Main(string[] args)
         {
             int cmd = CommandOf(args);
-            bool first;
-            mutex = new Mutex(true, "ClipStock_Instance_" + Environment.UserName, out first);
-            if (!first)
+            mutex = Native.CreateMutex(IntPtr.Zero, true, "ClipStock_Instance_" + Environment.UserName);
+            if (Marshal.GetLastWin32Error() == Native.ERROR_ALREADY_EXISTS)
             {
                 Native.PostMessage((IntPtr)Native.HWND_BROADCAST, ShowMessage, (IntPtr)cmd, IntPtr.Zero);
                 return;
@@ -31,7 +31,13 @@ namespace ClipStock
             Application.SetCompatibleTextRenderingDefault(false);
             MainForm main = new MainForm();
             main.BeginStartCommand(cmd);
-            Application.Run(main);
+            // The form stays hidden in the tray, so it may never load. Mono fires WinForms timers
+            // only once the loop's main form has loaded, so the loop runs without one and ends
+            // when the form closes.
+            ApplicationContext context = new ApplicationContext();
+            main.FormClosed += delegate { context.ExitThread(); };
+            main.Show();
+            Application.Run(context);
             ReleaseMutex();
         }
 
@@ -47,10 +53,10 @@ namespace ClipStock
         /// <summary>Lets a restarted copy take over before this process has ended.</summary>
         public static void ReleaseMutex()
         {
-            if (mutex == null) return;
-            try { mutex.ReleaseMutex(); } catch (ApplicationException) { }
-            mutex.Dispose();
-            mutex = null;
+            if (mutex == IntPtr.Zero) return;
+            Native.ReleaseMutex(mutex);
+            Native.CloseHandle(mutex);
+            mutex = IntPtr.Zero;
         }
     }
 }
