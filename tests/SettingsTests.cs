@@ -30,7 +30,6 @@ namespace ClipStock.Tests
         }
     }
 
-    [Collection("CLIPSTOCK_HOME")]
     public class SettingsFormTests
     {
         static T Field<T>(object o, string name)
@@ -93,7 +92,6 @@ namespace ClipStock.Tests
         }
     }
 
-    [Collection("CLIPSTOCK_HOME")]
     public class SettingsStoreTests
     {
         [Fact]
@@ -113,8 +111,8 @@ namespace ClipStock.Tests
         }
 
         [Theory]
-        [InlineData("{\"ThemeName\": \"dar")]   // cut off mid-write
-        [InlineData("")]                        // empty file
+        [InlineData("\0\0\0\0")]   // zeros left by a crash mid-write
+        [InlineData("")]           // empty file
         public void AnUnreadableFileFallsBackToTheBak(string broken)
         {
             using (new SettingsHome())
