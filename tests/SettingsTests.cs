@@ -171,6 +171,18 @@ namespace ClipStock.Tests
 
     public class HotkeyTests
     {
+        [Fact]
+        public void ApplyReportsKeysItCannotRegisterAndSkipsDoubleTapsAndMouseButtons()
+        {
+            using (var f = new Form())
+            using (var hk = new HotkeyManager(f.Handle))
+            {
+                var keys = new List<string> { "double:Ctrl", "mouse:XButton1", "Ctrl+NoSuchKey", "Ctrl+Shift+F11" };
+                var extra = new Dictionary<string, string> { { "concat", "Ctrl+Shift+F11" }, { "fifo", "" } };
+                Assert.Equal(new List<string> { "Ctrl+NoSuchKey", "Ctrl+Shift+F11" }, hk.Apply(keys, extra));
+            }
+        }
+
         [Theory]
         [InlineData("Ctrl+Shift+V", 0x6u, 0x56u)]
         [InlineData("alt + F4", 0x1u, 0x73u)]
