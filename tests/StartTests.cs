@@ -6,9 +6,6 @@ using System.Threading;
 using ClipStock;
 using Xunit;
 
-// The tests share the process-wide CLIPSTOCK_HOME and Lang, so they run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ClipStock.Tests
 {
     /// <summary>
