@@ -39,7 +39,7 @@ namespace ClipStock.Tests
         public Process StartReady()
         {
             Process p = Start();
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(Data, "snippets.json")), 20000), "the program did not start");
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(SettingsStore.Load().DataDir, "snippets.json")), 20000), "the program did not start");
             Thread.Sleep(1500);
             return p;
         }
@@ -69,20 +69,33 @@ namespace ClipStock.Tests
             return done();
         }
 
-        public static string Run(string exe, string args, string input = null)
+        public static string Run(string exe, string args)
         {
-            var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = input != null });
-            if (input != null) { p.StandardInput.Write(input); p.StandardInput.Close(); }
+            var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true });
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return output.Trim();
         }
 
         /// <summary>Another program copies text.</summary>
-        public static void Copy(string text) { Run("xclip", "-selection clipboard", text); }
+        public static void Copy(string text)
+        {
+            // xclip stays behind to serve the copy, holding any output pipe open, so none is read.
+            var p = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard") { UseShellExecute = false, RedirectStandardInput = true });
+            p.StandardInput.Write(text);
+            p.StandardInput.Close();
+            p.WaitForExit();
+        }
 
         /// <summary>The X window that shows this name, or "" when none is visible.</summary>
-        public static string Window(string name) { return Run("xdotool", "search --onlyvisible --name \"^" + name + "$\""); }
+        public static string Window(string name)
+        {
+            // xdotool's own name search does not match Japanese titles, so each title is read.
+            string all = Run("sh", "-c \"for w in $(xdotool search --onlyvisible --name ''); do echo $w $(xdotool getwindowname $w); done\"");
+            foreach (string line in all.Split('\n'))
+                if (line.EndsWith(" " + name)) return line.Substring(0, line.IndexOf(' '));
+            return "";
+        }
     }
 
     public class StartTests
