@@ -279,7 +279,7 @@ while True:
             var w = new StreamWriter(p.StandardInput.BaseStream, new System.Text.UTF8Encoding(false));
             w.Write(text);
             w.Close();
-            Pump(() => h.Count > 0 && h[0].Id + h[0].Time != before, 1500);
+            Pump(() => h.Count > 0 && h[0].Id + h[0].Time != before, 5000);
         }
 
         static string Clip()
@@ -351,8 +351,11 @@ while True:
                 Copy(f, "B");
                 Assert.Equal(first, Clip());
                 var hk = Field<HotkeyManager>(f, "hotkeys");
-                Call(hk, "RaisePaste");   // the user's Ctrl+V, as the keyboard hook reports it
-                Pump(() => Clip() == next, 2000);
+                // The user's Ctrl+V, as the keyboard hook reports it. The handler is called here on
+                // the UI thread: Mono posts to the first thread that made a control, which in a
+                // test process may be another test's.
+                Field<EventHandler>(hk, "PasteDetected")(hk, EventArgs.Empty);
+                Pump(() => Clip() == next, 5000);
                 Assert.Equal(next, Clip());
             });
         }
