@@ -644,7 +644,7 @@ namespace ClipStock
                     // try again.
                     if (i == 4)
                     {
-                        ShowStatus("クリップボードに書き込めませんでした");
+                        ShowStatus(Lang.T("クリップボードに書き込めませんでした"));
                         Util.Log("SetClipboard: " + e.Message);
                     }
                     Thread.Sleep(80);

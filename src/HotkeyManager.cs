@@ -266,9 +266,9 @@ namespace ClipStock
 
         public static string Describe(string k)
         {
-            if (k.StartsWith("double:")) return k.Substring(7) + " ×2連打";
-            if (k == "mouse:XButton1") return "マウス 戻るボタン";
-            if (k == "mouse:XButton2") return "マウス 進むボタン";
+            if (k.StartsWith("double:")) return k.Substring(7) + Lang.T(" ×2連打");
+            if (k == "mouse:XButton1") return Lang.T("マウス 戻るボタン");
+            if (k == "mouse:XButton2") return Lang.T("マウス 進むボタン");
             return k;
         }
 

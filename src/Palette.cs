@@ -67,7 +67,7 @@ namespace ClipStock {
     }
     // ドット絵（ファミコン風）：黒地に白
     static Palette Famicom() {
-      var p = new Palette { Id = "famicom", Name = "ファミコン風", Dark = true, Pixel = true };
+      var p = new Palette { Id = "famicom", Name = Lang.T("ファミコン風"), Dark = true, Pixel = true };
       p.Back = p.RowA = p.RowB = C(0x000000); p.Hover = C(0x262626);
       p.Text = C(0xffffff); p.SubText = C(0xbdbdbd); p.KeyText = C(0xbdbdbd);
       p.Header = C(0x000000); p.Button = C(0x000000); p.Line = C(0xffffff);
@@ -94,14 +94,14 @@ namespace ClipStock {
     /// </summary>
     public static readonly Palette[] All = {
       // 既定
-      Make("light-blue", "ライト・ブルー", false, 0x007aff),
-      Make("dark-blue", "ダーク・ブルー", true, 0x0a84ff),
-      Make("light-graphite", "ライト・グラファイト", false, 0x8e8e93),
-      Make("dark-graphite", "ダーク・グラファイト", true, 0x7c7c80),
-      Make("light-purple", "ライト・パープル", false, 0xaf52de),
-      Make("dark-purple", "ダーク・パープル", true, 0xbf5af2),
-      Make("light-pink", "ライト・ピンク", false, 0xff2d55),
-      Make("dark-pink", "ダーク・ピンク", true, 0xff375f),
+      Make("light-blue", Lang.T("ライト・ブルー"), false, 0x007aff),
+      Make("dark-blue", Lang.T("ダーク・ブルー"), true, 0x0a84ff),
+      Make("light-graphite", Lang.T("ライト・グラファイト"), false, 0x8e8e93),
+      Make("dark-graphite", Lang.T("ダーク・グラファイト"), true, 0x7c7c80),
+      Make("light-purple", Lang.T("ライト・パープル"), false, 0xaf52de),
+      Make("dark-purple", Lang.T("ダーク・パープル"), true, 0xbf5af2),
+      Make("light-pink", Lang.T("ライト・ピンク"), false, 0xff2d55),
+      Make("dark-pink", Lang.T("ダーク・ピンク"), true, 0xff375f),
       Make("17pro-orange", "17 ORANGE", false, 0xf26b1f),
       Tint(Make("17pro-blue", "17 DEEP BLUE", true, 0x4a72b8), 0x141b2b, 0x1b2335, 0x26314a, 0x34405e),
       Ink(Make("17pro-silver", "17 SILVER", false, 0xd1d1d6)),
@@ -109,15 +109,15 @@ namespace ClipStock {
       Make("18pro-glacier", "18 GLACIER BLUE", false, 0x6a93b8),
       Tint(Make("18pro-black", "18 DEEP BLACK", true, 0x48484a), 0x000000, 0x0e0e10, 0x2c2c2e, 0x3a3a3c),
       Famicom(),
-      Kusumi("kusumi-asagi", "くすみ(ターコイズ)", false, 0x3fb8b3, false),
-      Kusumi("kusumi-shu", "くすみ(バーミリオン)", false, 0xc8461f, true),
-      Kusumi("kusumi-karashi", "くすみ(イエロー)", false, 0xe5b22e, false),
-      Kusumi("kusumi-fuji", "くすみ(レッド)", false, 0x9e2b22, true),
-      Kusumi("kusumi-sakura", "くすみ(ピンク)", false, 0xe67a90, false),
-      Kusumi("kusumi-bluegrey", "くすみ(スカイ)", false, 0x5bbedd, false),
-      Kusumi("kusumi-sumi", "くすみ(ターコイズ・墨)", true, 0x3fb8b3, false),
-      Kusumi("kusumi-mint", "くすみ(ミント)", false, 0xa8ddd6, false),
-      KeyColor(Kusumi("kusumi-mint-sumi", "くすみ(ミント・墨)", true, 0xa8ddd6, false), 0xd0393e),
+      Kusumi("kusumi-asagi", Lang.T("くすみ(ターコイズ)"), false, 0x3fb8b3, false),
+      Kusumi("kusumi-shu", Lang.T("くすみ(バーミリオン)"), false, 0xc8461f, true),
+      Kusumi("kusumi-karashi", Lang.T("くすみ(イエロー)"), false, 0xe5b22e, false),
+      Kusumi("kusumi-fuji", Lang.T("くすみ(レッド)"), false, 0x9e2b22, true),
+      Kusumi("kusumi-sakura", Lang.T("くすみ(ピンク)"), false, 0xe67a90, false),
+      Kusumi("kusumi-bluegrey", Lang.T("くすみ(スカイ)"), false, 0x5bbedd, false),
+      Kusumi("kusumi-sumi", Lang.T("くすみ(ターコイズ・墨)"), true, 0x3fb8b3, false),
+      Kusumi("kusumi-mint", Lang.T("くすみ(ミント)"), false, 0xa8ddd6, false),
+      KeyColor(Kusumi("kusumi-mint-sumi", Lang.T("くすみ(ミント・墨)"), true, 0xa8ddd6, false), 0xd0393e),
     };
     /// <summary>
     /// An unknown or null id falls back to the first theme instead of returning null, so callers

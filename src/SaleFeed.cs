@@ -179,7 +179,7 @@ namespace ClipStock
             return list;
         }
 
-        public static string Status(SaleItem s) { return (s.Live && s.Kind != "entry") ? "開催中" : "受付中"; }
+        public static string Status(SaleItem s) { return (s.Live && s.Kind != "entry") ? Lang.T("開催中") : Lang.T("受付中"); }
 
         // 開催中には残り時間を、入口には締切までの時間を出す。開始まではその日付。
         public static string Remain(SaleItem s, DateTime nowUtc)
@@ -187,20 +187,20 @@ namespace ClipStock
             if (s.Live)
             {
                 TimeSpan rest = s.End - nowUtc;
-                string head = s.Kind == "entry" ? "締切まで" : "あと";
+                string head = s.Kind == "entry" ? Lang.T("締切まで") : Lang.T("あと");
                 // Below one hour, "1時間" is shown rather than 0. From 24 hours up, days are rounded
                 // up, so 25 hours shows "2日".
                 int hours = (int)Math.Floor(rest.TotalHours);
-                if (hours >= 24) return head + (int)Math.Ceiling(rest.TotalDays) + "日";
-                return head + Math.Max(1, hours) + "時間";
+                if (hours >= 24) return head + (int)Math.Ceiling(rest.TotalDays) + Lang.T("日");
+                return head + Math.Max(1, hours) + Lang.T("時間");
             }
             // 日本時間で表示する。
             DateTime t = s.Start.AddHours(9);
             DateTime n = nowUtc.AddHours(9);
             int days = (int)(t.Date - n.Date).TotalDays;
-            if (days == 0) return "今日" + t.Hour + "時から";
-            if (days == 1) return "明日" + t.Hour + "時から";
-            return t.Month + "/" + t.Day + "から";
+            if (days == 0) return Lang.T("今日") + t.Hour + Lang.T("時から");
+            if (days == 1) return Lang.T("明日") + t.Hour + Lang.T("時から");
+            return t.Month + "/" + t.Day + Lang.T("から");
         }
 
         public static void Open(SaleItem s)

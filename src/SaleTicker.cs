@@ -104,7 +104,7 @@ namespace ClipStock
             // The remaining time depends on the current time, so chip widths measured in Measure
             // can drift until the next minute tick re-measures them.
             return new string[] { MallLabel(s.Mall), SaleFeed.Status(s), s.Name,
-                                  SaleFeed.Remain(s, DateTime.UtcNow), "エントリー›" };
+                                  SaleFeed.Remain(s, DateTime.UtcNow), Lang.T("エントリー›") };
         }
 
         private Font BadgeFont { get { return badgeFont ?? (badgeFont = new Font(Theme.Family, 7.5f * Theme.Scale,

@@ -37,19 +37,19 @@ namespace ClipStock
         {
             Padding = new Padding(10, 6, 10, 8);
             head = new Label { Font = Theme.BoldFont, AutoSize = false, Height = Theme.Px(22) };
-            groupLabel = new Label { Text = "入れるタブ", Font = Theme.SmallFont, AutoSize = true };
+            groupLabel = new Label { Text = Lang.T("入れるタブ"), Font = Theme.SmallFont, AutoSize = true };
             group = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, Font = Theme.UiFont };
             title = new TextBox { Font = Theme.UiFont, BorderStyle = BorderStyle.FixedSingle };
-            Cue(title, "タイトル（空なら本文の1行目を表示）");
+            Cue(title, Lang.T("タイトル（空なら本文の1行目を表示）"));
             body = new TextBox { Font = Theme.UiFont, BorderStyle = BorderStyle.FixedSingle, Multiline = true, AcceptsReturn = true, AcceptsTab = true, ScrollBars = ScrollBars.Vertical };
-            Cue(body, "本文");
+            Cue(body, Lang.T("本文"));
             hint = new Label { Font = Theme.SmallFont, AutoSize = false, Height = Theme.Px(30),
-                Text = "差し込み：[クリップボード自動挿入]  {date}  {time}\nCtrl+Enter で保存 ／ Esc で取り消し" };
+                Text = Lang.T("差し込み：[クリップボード自動挿入]  {date}  {time}\nCtrl+Enter で保存 ／ Esc で取り消し") };
             pic = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(Theme.Px(64), Theme.Px(44)), BorderStyle = BorderStyle.FixedSingle };
-            bPasteImg = new FlatBtn("画像を貼る"); bPasteImg.Click += (s, e) => PasteImage();
-            bRemoveImg = new FlatBtn("画像を外す"); bRemoveImg.Click += (s, e) => { SetImage(null); ImageRemoved = true; };
-            bSave = new FlatBtn("保存") { Checked = true, Width = Theme.Px(70) }; bSave.Click += (s, e) => { if (SaveRequested != null) SaveRequested(); };
-            bCancel = new FlatBtn("キャンセル"); bCancel.Click += (s, e) => { if (CancelRequested != null) CancelRequested(); };
+            bPasteImg = new FlatBtn(Lang.T("画像を貼る")); bPasteImg.Click += (s, e) => PasteImage();
+            bRemoveImg = new FlatBtn(Lang.T("画像を外す")); bRemoveImg.Click += (s, e) => { SetImage(null); ImageRemoved = true; };
+            bSave = new FlatBtn(Lang.T("保存")) { Checked = true, Width = Theme.Px(70) }; bSave.Click += (s, e) => { if (SaveRequested != null) SaveRequested(); };
+            bCancel = new FlatBtn(Lang.T("キャンセル")); bCancel.Click += (s, e) => { if (CancelRequested != null) CancelRequested(); };
             Controls.AddRange(new Control[] { head, groupLabel, group, title, body, hint, pic, bPasteImg, bRemoveImg, bSave, bCancel });
             Resize += (s, e) => DoLayout();
         }
@@ -97,7 +97,7 @@ namespace ClipStock
         {
             Target = s; IsNew = isNew; ImageRemoved = false;
             groups = gs;
-            head.Text = isNew ? "新しい定型文" : "定型文を編集";
+            head.Text = isNew ? Lang.T("新しい定型文") : Lang.T("定型文を編集");
             group.Items.Clear();
             int sel = 0;
             for (int i = 0; i < gs.Count; i++)
@@ -139,7 +139,7 @@ namespace ClipStock
         {
             try
             {
-                if (!Clipboard.ContainsImage()) { hint.Text = "クリップボードに画像がありません"; return; }
+                if (!Clipboard.ContainsImage()) { hint.Text = Lang.T("クリップボードに画像がありません"); return; }
                 // Replaces the previous pasted image; it is disposed here only when it is no
                 // longer the one on display, since SetImage leaves NewImage undisposed.
                 if (NewImage != null && pic.Image != NewImage) NewImage.Dispose();
