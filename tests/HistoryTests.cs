@@ -418,6 +418,8 @@ while True:
                 Key(f, Keys.Control | Keys.F);
                 Field<TextBox>(f, "search").Text = "b";
                 Assert.Equal(new[] { "blueberry", "banana" }, Rows(f));
+                // Down in the search box goes to the first row of the list.
+                Call(f, "SearchKeyDown", Field<TextBox>(f, "search"), new KeyEventArgs(Keys.Down));
                 Key(f, Keys.Down);
                 Key(f, Keys.Space);
                 Key(f, Keys.Up);

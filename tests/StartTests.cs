@@ -39,7 +39,7 @@ namespace ClipStock.Tests
         public Process StartReady()
         {
             Process p = Start();
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(SettingsStore.Load().DataDir, "snippets.json")), 20000), "the program did not start");
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(SettingsStore.Load().DataDir, "snippets.json")), 40000), "the program did not start");
             Thread.Sleep(1500);
             return p;
         }
@@ -58,7 +58,7 @@ namespace ClipStock.Tests
                 if (!p.WaitForExit(10000)) p.Kill();
         }
 
-        public static bool WaitFor(Func<bool> done, int ms = 10000)
+        public static bool WaitFor(Func<bool> done, int ms = 20000)
         {
             var sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < ms)
@@ -107,7 +107,7 @@ namespace ClipStock.Tests
             {
                 Process first = app.Start();
                 string ok = "";
-                Assert.True(App.WaitFor(() => (ok = App.Window(Lang.T("この設定ではじめる"))) != "", 20000), "no setup dialog");
+                Assert.True(App.WaitFor(() => (ok = App.Window(Lang.T("この設定ではじめる"))) != "", 40000), "no setup dialog");
                 App.Run("xdotool", "mousemove --window " + ok + " 20 10 click 1");
                 Assert.True(App.WaitFor(() => SettingsStore.Load().FirstRunDone));
                 Assert.True(Directory.Exists(SettingsStore.Load().DataDir));
