@@ -110,7 +110,7 @@ namespace ClipStock
                 var snap = NewestSnapshot(MirrorDir);
                 var db = snap == null ? null : TryRead(snap);
                 Db = db ?? SnippetDb.CreateDefault();
-                LastError = "保存先に接続できません（このPCに一時保存中）";
+                LastError = Lang.T("保存先に接続できません（このPCに一時保存中）");
             }
         }
 
@@ -137,11 +137,11 @@ namespace ClipStock
         {
             string root = Path.GetPathRoot(Path.GetFullPath(dir));
             if (string.IsNullOrEmpty(root) || !Directory.Exists(root))
-                throw new DirectoryNotFoundException("保存先のドライブが見つかりません: " + root);
+                throw new DirectoryNotFoundException(Lang.T("保存先のドライブが見つかりません: ") + root);
             if (Directory.Exists(dir)) return;
             // 保存先だったフォルダが消えている（以前使っていた形跡がある場合のみ待つ）
             if (NewestSnapshot(MirrorDir) != null)
-                throw new DirectoryNotFoundException("以前の保存先が見つかりません（つながるまで待ちます）: " + dir);
+                throw new DirectoryNotFoundException(Lang.T("以前の保存先が見つかりません（つながるまで待ちます）: ") + dir);
         }
 
         public void Load()
@@ -202,7 +202,7 @@ namespace ClipStock
                 if (failSafe)
                 {
                     // 読めない状態で保存すると元ファイルを上書きしてしまう → 何も書かない
-                    LastError = "定型文ファイルを今は読み込めません（あとで自動で統合します）";
+                    LastError = Lang.T("定型文ファイルを今は読み込めません（あとで自動で統合します）");
                 }
                 else if (fresh || merged || !File.Exists(MainPath) || !existed)
                     SaveInternal();
@@ -302,7 +302,7 @@ namespace ClipStock
                     bool ioErr;
                     var fromDisk = TryRead(MainPath, out ioErr);
                     if (fromDisk != null) Db = SnippetDb.Merge(Db, fromDisk);
-                    else if (ioErr) throw new IOException("保存先の定型文ファイルを今は読み込めないため、上書きせずに保留しました");
+                    else if (ioErr) throw new IOException(Lang.T("保存先の定型文ファイルを今は読み込めないため、上書きせずに保留しました"));
                     // 壊れて読めないファイル（誰かが中身を書き換えた等）は上書きで復旧する
                 }
                 Db.Normalize();

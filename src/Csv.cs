@@ -140,7 +140,7 @@ namespace ClipStock
                 // A row with both body and title empty is skipped; a row with only a title is
                 // still imported.
                 if (titleRaw.Trim() == "" && subRaw.Trim() == "") continue;
-                string gname = (iG >= 0 && iG < r.Count && r[iG].Trim() != "") ? r[iG].Trim() : "取り込み";
+                string gname = (iG >= 0 && iG < r.Count && r[iG].Trim() != "") ? r[iG].Trim() : Lang.T("取り込み");
                 if (!groupMap.TryGetValue(gname, out var grp))
                 {
                     // Imported groups take Order from 1000 upward in order of first appearance.

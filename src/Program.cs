@@ -25,6 +25,8 @@ namespace ClipStock
                 Native.PostMessage((IntPtr)Native.HWND_BROADCAST, ShowMessage, (IntPtr)cmd, IntPtr.Zero);
                 return;
             }
+            // A staged update is applied before anything is built; the new exe starts with /updated.
+            if (Updater.ApplyAndRestart(ReleaseMutex)) return;
             // Currency.All and the forms call Lang.T while they are built, so the language comes first.
             Lang.En = SettingsStore.Load().Language == "en";
             Application.EnableVisualStyles();

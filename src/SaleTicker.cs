@@ -95,7 +95,7 @@ namespace ClipStock
 
         private static string MallLabel(string m)
         {
-            return m == "rakuten" ? "楽天" : (m == "yahoo" ? "Yahoo!" : "amazon");
+            return m == "rakuten" ? Lang.T("楽天") : (m == "yahoo" ? "Yahoo!" : "amazon");
         }
 
         // 位置計算と描画で同じ並びを使う。

@@ -113,13 +113,13 @@ namespace ClipStock
                 }
                 // The length is checked before parsing so an oversized notice is never handed to
                 // the deserializer. The limit counts characters, not bytes.
-                if (json.Length > 20000) throw new Exception("お知らせが大きすぎます");
+                if (json.Length > 20000) throw new Exception(Lang.T("お知らせが大きすぎます"));
 
                 UpdateInfo info = ParseInfo(json);
-                if (info == null) throw new Exception("お知らせの形式が正しくありません");
+                if (info == null) throw new Exception(Lang.T("お知らせの形式が正しくありません"));
                 // The signature is checked only after every field has passed ParseInfo, so a
                 // malformed notice never reaches the key.
-                if (!Verify(info)) throw new Exception("電子署名が一致しません（改ざんのおそれ）");
+                if (!Verify(info)) throw new Exception(Lang.T("電子署名が一致しません（改ざんのおそれ）"));
 
                 Latest = info;
                 LastError = null;
@@ -229,7 +229,7 @@ namespace ClipStock
 
                 FileInfo fi = new FileInfo(zipPath);
                 // The cheap size check runs before hashing so a truncated file fails fast.
-                if (fi.Length != u.Size) throw new Exception("ファイルの大きさが違います");
+                if (fi.Length != u.Size) throw new Exception(Lang.T("ファイルの大きさが違います"));
 
                 string digest;
                 using (FileStream fs = File.OpenRead(zipPath))
@@ -240,7 +240,7 @@ namespace ClipStock
                     digest = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
                 }
                 // Both sides are lowered, so the notice may give the hash in either case.
-                if (digest != u.Sha256.ToLowerInvariant()) throw new Exception("ファイルの中身が一致しません（改ざん・破損のおそれ）");
+                if (digest != u.Sha256.ToLowerInvariant()) throw new Exception(Lang.T("ファイルの中身が一致しません（改ざん・破損のおそれ）"));
 
                 // ZIP から exe だけを取り出す
                 if (File.Exists(ReadyExe)) File.Delete(ReadyExe);
@@ -255,7 +255,7 @@ namespace ClipStock
                         // the ZIP. The first match wins.
                         if (e.Name.Equals("ClipStock.exe", StringComparison.OrdinalIgnoreCase)) { found = e; break; }
                     }
-                    if (found == null) throw new Exception("ZIP に ClipStock.exe がありません");
+                    if (found == null) throw new Exception(Lang.T("ZIP に ClipStock.exe がありません"));
                     found.ExtractToFile(ReadyExe, true);
                 }
 

@@ -469,5 +469,47 @@ while True:
                 Assert.Equal("watched", Field<TextBox>(monitor, "text").Text);
             });
         }
+
+        [Fact]
+        public void Job10_AFullBackupZipMadeInEnglishRestoresInJapanese()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                string zip = Path.Combine(Path.GetTempPath(), "cs-zip-" + Guid.NewGuid().ToString("N") + ".zip");
+                string pic = Path.Combine(f.Snips.ImageDir, "pic.png");
+                string group = f.Snips.Db.LiveGroups()[0].Id;
+                var s = new Snippet { Id = Util.NewId(), GroupId = group, Body = "in the zip", Order = 99, Updated = Util.Now() };
+                f.Snips.Db.Snippets.Add(s);
+                Directory.CreateDirectory(f.Snips.ImageDir);
+                File.WriteAllText(pic, "image");
+                // The user's answers: the save dialog gets the zip's name, every box its first button.
+                var answer = new System.Windows.Forms.Timer { Interval = 100 };
+                answer.Tick += delegate
+                {
+                    foreach (Form d in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        var save = d.GetType().GetField("owner", Any) == null ? null : d.GetType().GetField("owner", Any).GetValue(d) as FileDialog;
+                        if (d is DqDialog) Call(d, "Done", 0);
+                        if (save == null) continue;
+                        ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Any).GetValue(save)).Text = zip;
+                        typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Any).Invoke(save, new object[] { save, EventArgs.Empty });
+                    }
+                };
+                answer.Start();
+                try
+                {
+                    Lang.En = true;
+                    Assert.Equal(zip, f.FullBackup());
+                    Lang.En = false;
+                    s.Deleted = true;
+                    File.Delete(pic);
+                    using (var backup = new BackupForm(f)) Call(backup, "RestoreZip", zip);
+                }
+                finally { Lang.En = false; answer.Dispose(); }
+                Assert.Contains(f.Snips.Db.LiveSnippets(group), x => x.Body == "in the zip");
+                Assert.True(File.Exists(pic));
+            });
+        }
     }
 }

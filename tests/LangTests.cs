@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ClipStock;
@@ -26,18 +27,15 @@ namespace ClipStock.Tests
 
             var missing = new List<string>();
             int found = 0;
-            Lang.En = true;
-            try
-            {
-                foreach (string f in files)
-                    foreach (Match m in Regex.Matches(File.ReadAllText(f), @"Lang\.T\s*\(\s*""((?:[^""\\]|\\.)*)"""))
-                    {
-                        string ja = Unescape(m.Groups[1].Value);
-                        found++;
-                        if (Lang.T(ja) == ja) missing.Add(Path.GetFileName(f) + ": " + m.Groups[1].Value);
-                    }
-            }
-            finally { Lang.En = false; }
+            // The table itself: a few names (inside the backup zip) are the same in both languages.
+            var english = (Dictionary<string, string>)typeof(Lang).GetField("English", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            foreach (string f in files)
+                foreach (Match m in Regex.Matches(File.ReadAllText(f), @"Lang\.T\s*\(\s*""((?:[^""\\]|\\.)*)"""))
+                {
+                    string ja = Unescape(m.Groups[1].Value);
+                    found++;
+                    if (!english.ContainsKey(ja)) missing.Add(Path.GetFileName(f) + ": " + m.Groups[1].Value);
+                }
             Assert.True(found > 0, "No Lang.T texts found");
             Assert.True(missing.Count == 0, "No English for:\n" + string.Join("\n", missing));
         }

@@ -16,6 +16,7 @@ namespace ClipStock.Tests
     {
         public readonly string Home = Path.Combine(Path.GetTempPath(), "clipstock-test-" + Guid.NewGuid().ToString("N"));
         public string Data { get { return Path.Combine(Home, "data"); } }
+        public string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClipStock.exe");
         readonly List<Process> started = new List<Process>();
 
         /// <summary>With hotkeys, the first-run setup counts as done and those keys call the window.</summary>
@@ -28,7 +29,7 @@ namespace ClipStock.Tests
 
         public Process Start(string args = "")
         {
-            var psi = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClipStock.exe") + " " + args) { UseShellExecute = false };
+            var psi = new ProcessStartInfo("mono", Exe + " " + args) { UseShellExecute = false };
             psi.EnvironmentVariables["CLIPSTOCK_HOME"] = Home;
             Process p = Process.Start(psi);
             started.Add(p);
@@ -171,6 +172,35 @@ namespace ClipStock.Tests
                     Assert.True(App.WaitFor(() => App.Window(MainForm.AppName) == ""), "the window stayed after the paste");
                 }
                 finally { target.Kill(); }
+            }
+        }
+
+        [Fact]
+        public void AStagedNewerBuildIsAppliedAtTheNextStart()
+        {
+            using (var app = new App("Insert"))
+            {
+                // The program runs from its own copy of the folder, which the update rewrites.
+                string bin = Directory.CreateDirectory(Path.Combine(app.Home, "bin")).FullName;
+                foreach (string f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                    if (f.Contains("ClipStock.exe") || f.EndsWith(".so")) File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
+                app.Exe = Path.Combine(bin, "ClipStock.exe");
+                // Staged as Updater.Download leaves it: the new exe, then ready.json naming its version.
+                string staged = Directory.CreateDirectory(Path.Combine(app.Home, "local", "update")).FullName;
+                var build = new List<byte>(File.ReadAllBytes(app.Exe));
+                build.AddRange(System.Text.Encoding.ASCII.GetBytes("build 1.7.0"));
+                File.WriteAllBytes(Path.Combine(staged, "ClipStock.new.exe"), build.ToArray());
+                File.WriteAllText(Path.Combine(staged, "ready.json"), "1.7.0\nnotes");
+
+                Assert.True(app.Start().WaitForExit(20000), "the old build kept running");
+                Assert.Equal(build.ToArray(), File.ReadAllBytes(app.Exe));
+                Assert.Empty(Directory.GetFiles(staged));
+                // The new build runs: started with /updated, its start removes the renamed old exe.
+                Assert.NotEqual("", App.Run("pgrep", "-f \"" + app.Exe + " /updated\""));
+                Assert.True(App.WaitFor(() => !File.Exists(app.Exe + ".old") && File.Exists(Path.Combine(app.Data, "snippets.json")), 40000), "the new build did not start");
+                Thread.Sleep(1500);
+                Assert.Equal(0, RunCommand(app, "20"));
+                Assert.True(App.WaitFor(() => App.Run("pgrep", "-f \"" + app.Exe + "\"") == ""), "the new build did not end");
             }
         }
     }
