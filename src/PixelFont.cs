@@ -34,6 +34,9 @@ namespace ClipStock {
             pfc = new PrivateFontCollection();
             pfc.AddMemoryFont(mem, data.Length);
             family = pfc.Families[0];
+            // libgdiplus (Mono) cannot measure a font of a family from memory; the family of the same
+            // name, which AddFontMemResourceEx made known, is used there instead.
+            try { using (Font f = new Font(family, 9f)) f.GetHeight(); } catch (ArgumentException) { family = new FontFamily(family.Name); }
           }
         } catch {
           family = null;
