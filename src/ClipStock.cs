@@ -2792,6 +2792,9 @@ namespace ClipStock
             openDialog = f;
             RunModal(() => { using (f) f.ShowDialog(); });
             openDialog = null;
+            // Under Mono an exit or restart from the dialog ends only the dialog's loop; this ends
+            // the main one.
+            if (reallyExit) Application.Exit();
         }
 
         public void OpenManager()

@@ -174,4 +174,55 @@ namespace ClipStock.Tests
             }
         }
     }
+
+    public class PixelThemeTests
+    {
+        /// <summary>The running copies of the program that use this app's home.</summary>
+        static int Running(App app)
+        {
+            int n = 0;
+            foreach (string d in Directory.GetDirectories("/proc"))
+                try { if (File.ReadAllText(d + "/cmdline").Contains("ClipStock.exe") && File.ReadAllText(d + "/environ").Contains("CLIPSTOCK_HOME=" + app.Home + "\0")) n++; }
+                catch (Exception) { }
+            return n;
+        }
+
+        [Fact]
+        public void ThePixelThemeStartsAndOpensTheWindow()
+        {
+            using (var app = new App("Insert"))
+            {
+                AppSettings s = SettingsStore.Load();
+                s.ThemeName = "famicom";
+                SettingsStore.Save(s);
+                Process first = app.StartReady();
+                Assert.True(app.Start("21").WaitForExit(10000));
+                Assert.True(App.WaitFor(() => App.Window(MainForm.AppName) != ""));
+                Assert.False(first.HasExited);
+            }
+        }
+
+        [Fact]
+        public void ARestartFromTheSettingsDialogLeavesOneProcess()
+        {
+            using (var app = new App("Insert"))
+            {
+                Process first = app.StartReady();
+                Assert.True(app.Start("14").WaitForExit(10000));
+                string dialog = "";
+                Assert.True(App.WaitFor(() => (dialog = App.Window(Lang.T("▶こぴぺ 設定"))) != ""), "no settings dialog");
+                Thread.Sleep(1000);
+                App.Run("xdotool", "mousemove --window " + dialog + " 236 284 click 1");   // ファミコン風 on the view page
+                App.Run("xdotool", "mousemove --window " + App.Window(Lang.T("保存")) + " 20 10 click 1");
+                Assert.True(first.WaitForExit(20000), "the old process stayed");
+                Assert.Equal("famicom", SettingsStore.Load().ThemeName);
+                Assert.True(App.WaitFor(() => Running(app) == 1), Running(app) + " processes");
+                Thread.Sleep(2000);
+                Assert.True(app.Start("21").WaitForExit(10000), "the restarted process does not hold the instance");
+                Assert.True(App.WaitFor(() => App.Window(MainForm.AppName) != "", 40000));
+                Assert.True(app.Start("20").WaitForExit(10000));
+                Assert.True(App.WaitFor(() => Running(app) == 0), "the restarted process did not end");
+            }
+        }
+    }
 }
