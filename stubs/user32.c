@@ -11,11 +11,14 @@
  *  - RegisterHotKey / UnregisterHotKey: XGrabKey on the root window, WM_HOTKEY on a press;
  *  - the foreground window, focus and raise, the owning process (X-Resource), the ancestor and
  *    the class name (WM_CLASS);
- *  - SendInput keys through XTest; GetAsyncKeyState through XQueryKeymap.
- * Low-level hooks install (a non-zero handle) and stay silent; ReleaseCapture does nothing.
+ *  - SendInput keys through XTest; GetAsyncKeyState through XQueryKeymap;
+ *  - low-level keyboard and mouse hooks: a RECORD context on its own connection and thread
+ *    reports every key and button of the display, and the hook procs are called with it.
+ * ReleaseCapture does nothing.
  * A window handle (HWND) is an X window id. The HWND of a top-level window whose only child is
  * its client area (every Mono form) is that child, because that is the form's Handle in Mono.
  * All X calls go through one Display connection guarded by one lock; a thread reads its events.
+ * RECORD has its own connection and thread.
  */
 #include <X11/Xlib.h>
 #include <X11/Xlibint.h>
@@ -26,11 +29,13 @@
 #include <X11/extensions/Xfixes.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/XResproto.h>
+#include <X11/extensions/record.h>
 #include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <time.h>
 
 typedef int WINBOOL;
 typedef uint16_t WCHAR;
@@ -53,6 +58,10 @@ typedef void *HWND;
 #define KEYEVENTF_KEYUP 0x2
 #define KEYEVENTF_UNICODE 0x4
 #define SW_HIDE 0
+#define WM_KEYDOWN 0x100
+#define WM_KEYUP 0x101
+#define WH_KEYBOARD_LL 13
+#define WH_MOUSE_LL 14
 
 static pthread_once_t once = PTHREAD_ONCE_INIT;
 static pthread_mutex_t lk = PTHREAD_MUTEX_INITIALIZER;
@@ -270,6 +279,17 @@ static KeySym keysym_of(unsigned int vk)
     case 0xE2: return XK_backslash;
     default: return NoSymbol;
     }
+}
+
+/* The virtual-key code of an X keysym (the reverse of keysym_of), or 0. Low-level hooks report
+ * the left or right code of a modifier, never VK_SHIFT, VK_CONTROL or VK_MENU. */
+static unsigned int vk_of(KeySym sym)
+{
+    unsigned int vk;
+    if (sym == NoSymbol) return 0;
+    for (vk = 1; vk < 0xFF; vk++)
+        if ((vk < 0x10 || vk > 0x12) && keysym_of(vk) == sym) return vk;
+    return 0;
 }
 
 static unsigned int x_mask_of(unsigned int mods)
@@ -504,12 +524,181 @@ WINBOOL UnregisterHotKey(HWND hwnd, int id)
 }
 
 /* ---------------- hooks ---------------- */
-static uintptr_t next_hook = 1;
+typedef LPARAM (*HOOKPROC)(int code, WPARAM w, LPARAM l);
+typedef struct { uint32_t vkCode, scanCode, flags, time; uintptr_t dwExtraInfo; } KBDLLHOOKSTRUCT;
+typedef struct { int32_t x, y; uint32_t mouseData, flags, time; uintptr_t dwExtraInfo; } MSLLHOOKSTRUCT;
+
+/* The handle of a hook is its index + 1; a free slot has no proc. */
+struct hook { int id; HOOKPROC proc; };
+#define MAX_HOOKS 8
+static struct hook hooks[MAX_HOOKS];
+
+/* Keys that SendInput faked and RECORD has not reported yet, with their dwExtraInfo; one that is
+ * not reported within a second is dropped. */
+struct injected { KeyCode code; int down; uintptr_t extra; unsigned long when; };
+#define MAX_INJECTED 64
+static struct injected injected[MAX_INJECTED];
+static int n_injected;
+
+/* A thread records while there are hooks. */
+static int recording;
+static pthread_t record_thread;
+/* The keys down before the event being reported, for GetAsyncKeyState on the hook thread. */
+static char record_keys[32];
+
+static unsigned long now_ms(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return (unsigned long)t.tv_sec * 1000 + (unsigned long)t.tv_nsec / 1000000;
+}
+
+static void drop_old_injected(void)
+{
+    int i = 0;
+    while (i < n_injected)
+        if (now_ms() - injected[i].when > 1000) memmove(&injected[i], &injected[i + 1], (--n_injected - i) * sizeof *injected);
+        else i++;
+}
+
+/* The mouse message of an X button, and its mouseData; 0 for a wheel's release. */
+static unsigned int mouse_msg(int down, unsigned int button, uint32_t *data)
+{
+    switch (button)
+    {
+    case 1: return down ? 0x201 : 0x202;
+    case 3: return down ? 0x204 : 0x205;
+    case 2: return down ? 0x207 : 0x208;
+    case 4: case 5: *data = (uint32_t)((button == 4 ? 120 : -120) * 0x10000); return down ? 0x20A : 0;
+    case 6: case 7: *data = (uint32_t)((button == 7 ? 120 : -120) * 0x10000); return down ? 0x20E : 0;
+    case 8: case 9: *data = (button - 7) << 16; return down ? 0x20B : 0x20C;
+    default: return 0;
+    }
+}
+
+/* Calls the hook procs of one key or button event as Windows does, newest hook first. The procs
+ * run on the RECORD thread, not on the thread that set the hook: HotkeyManager hands all it does
+ * to the UI thread through its SynchronizationContext. What a proc returns is not used; X has
+ * already delivered the event. */
+static void report(xEvent *e)
+{
+    int type = e->u.u.type, down = type == KeyPress || type == ButtonPress, key = type == KeyPress || type == KeyRelease, i, n = 0;
+    KeyCode code = e->u.u.detail;
+    KBDLLHOOKSTRUCT k;
+    MSLLHOOKSTRUCT m;
+    HOOKPROC procs[MAX_HOOKS];
+    WPARAM msg;
+    memset(&k, 0, sizeof k);
+    memset(&m, 0, sizeof m);
+    if (!enter()) return;
+    if (key)
+    {
+        msg = down ? WM_KEYDOWN : WM_KEYUP;
+        k.vkCode = vk_of(XkbKeycodeToKeysym(dpy, code, 0, 0));
+        k.time = e->u.keyButtonPointer.time;
+        drop_old_injected();
+        for (i = 0; i < n_injected && (injected[i].code != code || injected[i].down != down); i++) ;
+        if (i < n_injected)
+        {
+            k.dwExtraInfo = injected[i].extra;
+            memmove(&injected[i], &injected[i + 1], (--n_injected - i) * sizeof *injected);
+        }
+    }
+    else
+    {
+        msg = mouse_msg(down, e->u.u.detail, &m.mouseData);
+        m.x = e->u.keyButtonPointer.rootX;
+        m.y = e->u.keyButtonPointer.rootY;
+        m.time = e->u.keyButtonPointer.time;
+    }
+    for (i = MAX_HOOKS; i-- > 0; )
+        if (hooks[i].proc && hooks[i].id == (key ? WH_KEYBOARD_LL : WH_MOUSE_LL)) procs[n++] = hooks[i].proc;
+    leave();
+    for (i = 0; msg && i < n; i++) procs[i](0, msg, key ? (LPARAM)&k : (LPARAM)&m);
+    if (!key) return;
+    if (down) record_keys[code / 8] |= (char)(1 << (code % 8));
+    else record_keys[code / 8] &= (char)~(1 << (code % 8));
+}
+
+static void on_record(XPointer arg, XRecordInterceptData *d)
+{
+    (void)arg;
+    if (d->category == XRecordFromServer && d->data_len * 4 >= sizeof(xEvent)) report((xEvent *)d->data);
+    XRecordFreeData(d);
+}
+
+static int any_hook(void)
+{
+    int i;
+    for (i = 0; i < MAX_HOOKS && !hooks[i].proc; i++) ;
+    return i < MAX_HOOKS;
+}
+
+/* Records until no hook is left, then ends (Mono waits at exit for a thread that has called it). */
+static void *recorder(void *arg)
+{
+    Display *d = XOpenDisplay(NULL);
+    XRecordClientSpec all = XRecordAllClients;
+    XRecordRange *range = NULL;
+    XRecordContext ctx = 0;
+    struct pollfd p;
+    int major, minor, stop = 0;
+    (void)arg;
+    if (d && XRecordQueryVersion(d, &major, &minor) && (range = XRecordAllocRange()))
+    {
+        range->device_events.first = KeyPress;
+        range->device_events.last = ButtonRelease;
+        ctx = XRecordCreateContext(d, 0, &all, 1, &range, 1);
+        XFree(range);
+    }
+    if (ctx && XRecordEnableContextAsync(d, ctx, on_record, NULL))
+    {
+        p.fd = ConnectionNumber(d);
+        p.events = POLLIN;
+        while (!stop)
+        {
+            poll(&p, 1, 250);
+            XRecordProcessReplies(d);
+            pthread_mutex_lock(&lk);
+            if (!any_hook()) { recording = 0; stop = 1; }
+            pthread_mutex_unlock(&lk);
+        }
+        /* The server takes no request on this connection until another one ends the context. */
+        if (enter())
+        {
+            XRecordDisableContext(dpy, ctx);
+            leave();
+        }
+        XRecordFreeContext(d, ctx);
+    }
+    else
+    {
+        pthread_mutex_lock(&lk);
+        recording = 0;
+        pthread_mutex_unlock(&lk);
+    }
+    if (d) XCloseDisplay(d);
+    return NULL;
+}
 
 void *SetWindowsHookExA(int id, void *proc, void *mod, unsigned int thread)
 {
-    (void)id; (void)proc; (void)mod; (void)thread;
-    return (void *)__sync_fetch_and_add(&next_hook, 1);
+    int i;
+    (void)mod; (void)thread;
+    if (!proc || !enter()) return NULL;
+    for (i = 0; i < MAX_HOOKS && hooks[i].proc; i++) ;
+    if (i < MAX_HOOKS)
+    {
+        hooks[i].id = id;
+        hooks[i].proc = (HOOKPROC)proc;
+        if (!recording && pthread_create(&record_thread, NULL, recorder, NULL) == 0)
+        {
+            recording = 1;
+            pthread_detach(record_thread);
+        }
+    }
+    leave();
+    return i < MAX_HOOKS ? (void *)(uintptr_t)(i + 1) : NULL;
 }
 
 void *SetWindowsHookExW(int id, void *proc, void *mod, unsigned int thread)
@@ -517,7 +706,16 @@ void *SetWindowsHookExW(int id, void *proc, void *mod, unsigned int thread)
     return SetWindowsHookExA(id, proc, mod, thread);
 }
 
-WINBOOL UnhookWindowsHookEx(void *hook) { return hook != NULL; }
+WINBOOL UnhookWindowsHookEx(void *hook)
+{
+    uintptr_t i = (uintptr_t)hook - 1;
+    int found = 0;
+    if (i >= MAX_HOOKS || !enter()) return 0;
+    found = hooks[i].proc != NULL;
+    hooks[i].proc = NULL;
+    leave();
+    return found;
+}
 
 LPARAM CallNextHookEx(void *hook, int code, WPARAM w, LPARAM l)
 {
@@ -537,7 +735,10 @@ short GetAsyncKeyState(int vk)
     else if (vk == 0x11) syms[1] = XK_Control_R;
     else if (vk == 0x12) syms[1] = XK_Alt_R;
     if (syms[0] == NoSymbol || !enter()) return 0;
-    XQueryKeymap(dpy, keys);
+    /* Windows holds the input back while a hook runs, so there the keys are those before the
+     * reported event, not the display's, which may be further on. */
+    if (pthread_equal(pthread_self(), record_thread)) memcpy(keys, record_keys, sizeof keys);
+    else XQueryKeymap(dpy, keys);
     for (i = 0; i < 2; i++)
     {
         KeyCode c = syms[i] == NoSymbol ? 0 : XKeysymToKeycode(dpy, syms[i]);
@@ -551,7 +752,8 @@ typedef struct { int32_t dx, dy; uint32_t mouseData, dwFlags, time; uintptr_t dw
 typedef struct { uint16_t wVk, wScan; uint32_t dwFlags, time; uintptr_t dwExtraInfo; } KEYBDINPUT;
 typedef struct { uint32_t type; union { MOUSEINPUT mi; KEYBDINPUT ki; } u; } INPUT;
 
-/* Keyboard inputs go to the focused window through XTest. */
+/* Keyboard inputs go to the focused window through XTest; each key is remembered with its
+ * dwExtraInfo until RECORD reports it to the hooks. */
 unsigned int SendInput(unsigned int n, INPUT *in, int size)
 {
     unsigned int i, sent = 0;
@@ -564,6 +766,12 @@ unsigned int SendInput(unsigned int n, INPUT *in, int size)
         sym = keysym_of(in[i].u.ki.wVk);
         code = sym == NoSymbol ? 0 : XKeysymToKeycode(dpy, sym);
         if (!code) continue;
+        drop_old_injected();
+        if (n_injected < MAX_INJECTED)
+        {
+            struct injected j = { code, !(in[i].u.ki.dwFlags & KEYEVENTF_KEYUP), in[i].u.ki.dwExtraInfo, now_ms() };
+            injected[n_injected++] = j;
+        }
         XTestFakeKeyEvent(dpy, code, !(in[i].u.ki.dwFlags & KEYEVENTF_KEYUP), CurrentTime);
         sent++;
     }
