@@ -282,6 +282,13 @@ while True:
             Pump(() => h.Count > 0 && h[0].Id + h[0].Time != before, 5000);
         }
 
+        sealed class FormContext : SynchronizationContext
+        {
+            readonly Control form;
+            public FormContext(Control form) { this.form = form; }
+            public override void Post(SendOrPostCallback d, object state) { form.BeginInvoke(d, state); }
+        }
+
         static string Clip()
         {
             string s = "";
@@ -350,11 +357,11 @@ while True:
                 Copy(f, "A");
                 Copy(f, "B");
                 Assert.Equal(first, Clip());
-                var hk = Field<HotkeyManager>(f, "hotkeys");
-                // The user's Ctrl+V, as the keyboard hook reports it. The handler is called here on
-                // the UI thread: Mono posts to the first thread that made a control, which in a
-                // test process may be another test's.
-                Field<EventHandler>(hk, "PasteDetected")(hk, EventArgs.Empty);
+                // Mono's WindowsFormsSynchronizationContext posts to the first thread that made a
+                // control, which in a test process may be another test's; the hook's notices go to
+                // this form's thread instead.
+                typeof(HotkeyManager).GetField("ui", Any).SetValue(Field<HotkeyManager>(f, "hotkeys"), new FormContext(f));
+                App.Run("xdotool", "key ctrl+v");   // the user pastes in another program
                 Pump(() => Clip() == next, 5000);
                 Assert.Equal(next, Clip());
             });

@@ -148,6 +148,20 @@ namespace ClipStock.Tests
         }
 
         [Fact]
+        public void TwoTapsOfTheDefaultCallKeyOpenTheWindowAndOneDoesNot()
+        {
+            using (var app = new App(new AppSettings().Hotkeys.ToArray()))   // double:Ctrl
+            {
+                app.StartReady();
+                App.Run("xdotool", "key ctrl");
+                Thread.Sleep(1500);
+                Assert.Equal("", App.Window(MainForm.AppName));
+                App.Run("xdotool", "key ctrl ctrl");
+                Assert.True(App.WaitFor(() => App.Window(MainForm.AppName) != ""), "two Ctrl taps did not open the window");
+            }
+        }
+
+        [Fact]
         public void AHotkeyOpensTheWindowAndAnEntryIsPastedIntoTheWindowInFront()
         {
             string got = Path.GetTempFileName();
