@@ -242,7 +242,8 @@ namespace ClipStock
                 if (string.IsNullOrEmpty(src)) return null;
                 if (src.StartsWith("builtin:"))
                     using (Stream s = typeof(AdBar).Assembly.GetManifestResourceStream(src.Substring(8)))
-                        return s == null ? null : new Bitmap(Image.FromStream(s));
+                    using (Image i = s == null ? null : Image.FromStream(s))
+                        return i == null ? null : new Bitmap(i);
                 // The file name is the SHA-1 of the URL, so each image URL maps to one stable
                 // cache file.
                 string file = Path.Combine(ImageDir, Hash(src) + ".img");
@@ -259,7 +260,8 @@ namespace ClipStock
                         File.WriteAllBytes(file, b);
                     }
                 }
-                using (FileStream fs = File.OpenRead(file)) return new Bitmap(Image.FromStream(fs));
+                using (FileStream fs = File.OpenRead(file))
+                using (Image i = Image.FromStream(fs)) return new Bitmap(i);
             }
             catch (Exception ex) { Util.Log("広告の画像を読めませんでした: " + ex.Message); return null; }
         }

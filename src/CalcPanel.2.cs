@@ -186,7 +186,7 @@ namespace ClipStock
                 // After "=", an operator carries the answer forward (1000+200=+30 becomes
                 // 1200+30), while a digit, ".", or "(" starts a new tape.
                 if (justEvaluated) { expr = ResultAsExpr(); justEvaluated = false; }
-                if (expr.Length == 0) { if (c0 == '-') expr = "-"; return; }
+                if (expr.Length == 0) { if (c0 == '-') expr = "-"; Redraw(); return; }
                 char last = expr[expr.Length - 1];
                 if (IsOp(last))
                 {
@@ -195,6 +195,8 @@ namespace ClipStock
                     if (c0 == '-' && (last == '*' || last == '/')) expr += "-";   // 2 × −3 のような数あと記号
                     else
                     {
+                        // After "(" only the sign stays, so "(-" followed by "*" keeps its minus.
+                        if (c0 != '-' && expr.TrimEnd('+', '-', '*', '/').EndsWith("(")) return;
                         expr = expr.TrimEnd('+', '-', '*', '/');
                         // If trimming empties the tape (for example "-" followed by "+"), only a
                         // new minus may start it again, matching the rule that only a leading
@@ -297,10 +299,11 @@ namespace ClipStock
             if (justEvaluated || expr.Length == 0) return;
             // Counting parens in one pass gives the net depth, so "(2+(3" yields 2 and two ")" are
             // appended; a surplus of ")" makes depth negative and nothing is added.
-            int depth = 0; foreach (char c in expr) { if (c == '(') depth++; else if (c == ')') depth--; }
-            // Trailing operators are dropped before closing, so "5+(3*" becomes "5+(3" and then
-            // "5+(3)". A lone "-" trims to empty and is passed to the engine as is.
-            string e = expr.TrimEnd('+', '-', '*', '/') + new string(')', Math.Max(0, depth));
+            int depth = 0; foreach (char c in expr.TrimEnd('+', '-', '*', '/', '(')) { if (c == '(') depth++; else if (c == ')') depth--; }
+            // Trailing operators and "(" are dropped before closing, as in the preview, so "5+(3*"
+            // becomes "5+(3" and then "5+(3)", and "5+(" becomes "5". A lone "-" trims to empty and
+            // is passed to the engine as is.
+            string e = expr.TrimEnd('+', '-', '*', '/', '(') + new string(')', Math.Max(0, depth));
             try
             {
                 Fraction v = CalcEngine.Evaluate(e);

@@ -194,7 +194,7 @@ namespace ClipStock
                 // An operator pressed right after "=" continues from the result; a digit, point or
                 // "(" starts a new expression.
                 if (justEvaluated) { expr = ResultAsExpr(); justEvaluated = false; }
-                if (expr.Length == 0) { if (f == '-') expr = "-"; return; }
+                if (expr.Length == 0) { if (f == '-') expr = "-"; Redraw(); return; }
                 char last = expr[expr.Length - 1];
                 if (IsOp(last))
                 {
@@ -204,7 +204,8 @@ namespace ClipStock
                     {
                         // Stripping every trailing operator turns "5*-" plus "+" into "5+". If
                         // nothing is left but a leading sign, expr becomes empty, and only "-" can
-                        // start it again.
+                        // start it again. After "(" only the sign stays, so "(-" keeps its minus.
+                        if (f != '-' && expr.TrimEnd('+', '-', '*', '/').EndsWith("(")) return;
                         expr = expr.TrimEnd('+', '-', '*', '/');
                         if (expr.Length == 0) { if (f == '-') expr = "-"; Redraw(); return; }
                         expr += f;
@@ -309,10 +310,10 @@ namespace ClipStock
             if (justEvaluated || expr.Length == 0) return;
             // 未完結の括弧を閉じてから計算
             int depth = 0;
-            foreach (char c in expr) { if (c == '(') depth++; else if (c == ')') depth--; }
-            // Trailing operators are dropped and open parentheses are closed, so "(2+3*" is
-            // evaluated as "(2+3)".
-            string e = expr.TrimEnd('+', '-', '*', '/') + new string(')', Math.Max(0, depth));
+            foreach (char c in expr.TrimEnd('+', '-', '*', '/', '(')) { if (c == '(') depth++; else if (c == ')') depth--; }
+            // Trailing operators and "(" are dropped and open parentheses are closed, so "(2+3*"
+            // is evaluated as "(2+3)" and "5+(" as "5".
+            string e = expr.TrimEnd('+', '-', '*', '/', '(') + new string(')', Math.Max(0, depth));
             try
             {
                 Fraction r = CalcEngine.Evaluate(e);
@@ -377,8 +378,8 @@ namespace ClipStock
                 resultText = FormatTyped(expr);
                 return;
             }
-            // Unlike Evaluate, the preview also trims a trailing "(". A preview that fails shows
-            // an empty result rather than an error.
+            // Like Evaluate, the preview trims a trailing "(". A preview that fails shows an empty
+            // result rather than an error.
             string trimmed = expr.TrimEnd('+', '-', '*', '/', '(');
             int depth = 0;
             foreach (char c in trimmed) { if (c == '(') depth++; else if (c == ')') depth--; }
@@ -479,8 +480,8 @@ namespace ClipStock
                 string et = exprText;
                 // Long expressions are cut from the left so the latest input stays visible. Each
                 // pass drops the first three characters, including any earlier ellipsis, and puts
-                // one ellipsis in front.
-                while (et.Length > 1)
+                // one ellipsis in front, down to two characters.
+                while (et.Length > 2)
                 {
                     Size sz = TextRenderer.MeasureText(et, Theme.SmallFont);
                     if (sz.Width <= exprR.Width) break;

@@ -422,9 +422,10 @@ namespace ClipStock
             if (monitorPaused) return;
             uint seq = Native.GetClipboardSequenceNumber();
             // Skips the update caused by this app's own write (same sequence number) and any
-            // update before the ignoreUntil deadline. Comparing by subtraction keeps working when
-            // Environment.TickCount wraps to negative.
-            if (seq == ownSeq || Environment.TickCount - ignoreUntil < 0) return;
+            // update before the ignoreUntil deadline. The time left, taken as unsigned, is 1 to
+            // 400 ms only inside that window (400 is the longest set), so this keeps working when
+            // Environment.TickCount is negative or wraps, and before any deadline was set.
+            if (seq == ownSeq || (uint)(ignoreUntil - Environment.TickCount) - 1 < 400) return;
             // Restarting the timer debounces: a burst of updates within 90 ms leads to a single
             // ReadClipboard.
             readTimer.Stop();
@@ -1715,7 +1716,7 @@ namespace ClipStock
             if (m.Msg == WM_NCHITTEST)
             {
                 // 枠のないウィンドウを右・下・左の縁でサイズ変更できるようにする
-                Point p = PointToClient(new Point((short)(m.LParam.ToInt32() & 0xFFFF), (short)(m.LParam.ToInt32() >> 16)));
+                Point p = PointToClient(new Point((short)((int)m.LParam.ToInt64() & 0xFFFF), (short)((int)m.LParam.ToInt64() >> 16)));
                 // The bands are about 5 px wide on the right, bottom and left. The top edge has no
                 // resize band.
                 bool right = p.X >= Width - 5;
@@ -2218,8 +2219,8 @@ namespace ClipStock
             {
                 e.Handled = true; e.SuppressKeyPress = true;
                 // Enter in the search box uses the selected row, or the first row when none is
-                // selected.
-                ActivateRow(Math.Max(0, list.SelectedIndex), e.Shift ? ExecMode.Copy : ExecMode.Paste);
+                // selected, on the tabs that show the list.
+                if (tab < 2) ActivateRow(Math.Max(0, list.SelectedIndex), e.Shift ? ExecMode.Copy : ExecMode.Paste);
             }
         }
 
@@ -2571,7 +2572,9 @@ namespace ClipStock
             g.Updated = now;
             foreach (Snippet s in items) { s.Deleted = true; s.Updated = now; }
             SaveSnippets();
-            // The list still counts the deleted group, so Count - 2 is the last index left.
+            // A tab deleted left of the open one moves it down by one. The list still counts the
+            // deleted group, so Count - 2 is the last index left.
+            if (i < groupIndex) groupIndex--;
             groupIndex = Math.Max(0, Math.Min(groupIndex, groups.Count - 2));
             RefreshView(0);
         }

@@ -52,9 +52,10 @@ namespace ClipStock {
 
     public void SetRows(List<RowItem> rows, int select) {
       Rows = rows;
-      // The fields are reset directly, so that the setter below sees a change and raises
-      // SelectionChanged even when the index stays the same.
-      selected = -1; hover = -1; scroll = 0;
+      // The fields are reset directly, selected to -2, which no list gives, so that the setter
+      // below sees a change and raises SelectionChanged even when the index stays the same or
+      // an emptied list leaves no selection.
+      selected = -2; hover = -1; scroll = 0;
       SelectedIndex = select;
       Invalidate();
     }

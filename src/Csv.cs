@@ -50,9 +50,10 @@ namespace ClipStock
         /// <summary>先頭の ' を取り除く（書き出し時に付けた数式退避を復元）</summary>
         static string Unescape(string s)
         {
-            // Strips the apostrophe only when the next character is one that Esc guards, so a
-            // value that really starts with an apostrophe stays whole.
-            if (s.Length > 1 && s[0] == '\'' && "=+-@\t\r".IndexOf(s[1]) >= 0)
+            // Strips the apostrophe only when the next character is one that Esc guards (an
+            // apostrophe among them), so a value that really starts with one apostrophe stays
+            // whole.
+            if (s.Length > 1 && s[0] == '\'' && "=+-@\t\r'".IndexOf(s[1]) >= 0)
                 return s.Substring(1);
             return s;
         }
@@ -63,7 +64,8 @@ namespace ClipStock
             // "\r\n" both export the same way.
             s = (s ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n");
             // Excelで開かせても先頭が式に解釈されないよう、安全なら1文字 ' を前置（読込側で除去＝完全往復）
-            if (s.Length > 0 && "=+-@\t\r".IndexOf(s[0]) >= 0)
+            // A leading apostrophe gets one too, so Unescape gives it back as it was.
+            if (s.Length > 0 && "=+-@\t\r'".IndexOf(s[0]) >= 0)
                 s = "'" + s;
             // Every field is quoted and inner quotes are doubled, e.g. a"b becomes "a""b".
             return "\"" + s.Replace("\"", "\"\"") + "\"";

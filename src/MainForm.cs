@@ -607,10 +607,12 @@ namespace ClipStock
             if (monitorPaused) return;
             uint seq = Native.GetClipboardSequenceNumber();
             // A sequence number equal to ownSeq means the clipboard still holds what SetClipboard
-            // wrote, so that change is skipped. The subtraction form keeps the ignore window
-            // correct when Environment.TickCount wraps past int.MaxValue: with ignoreUntil = 100
-            // and TickCount = 50, 50 - 100 < 0 means still inside the window.
-            if (seq == ownSeq || Environment.TickCount - ignoreUntil < 0) return;
+            // wrote, so that change is skipped. The time left until ignoreUntil, taken as
+            // unsigned, is 1 to 400 ms only inside the ignore window (400 is the longest set), so
+            // it stays correct when Environment.TickCount is negative or wraps past
+            // int.MaxValue, and before any window was set: with ignoreUntil = 100 and
+            // TickCount = 50, 50 ms are left, inside the window.
+            if (seq == ownSeq || (uint)(ignoreUntil - Environment.TickCount) - 1 < 400) return;
             readTimer.Stop();
             readTimer.Start();       // 書き込み途中のクリップボードを掴まないよう少し待つ
         }
@@ -1355,8 +1357,9 @@ namespace ClipStock
             {
                 e.Handled = true;
                 e.SuppressKeyPress = true;
-                // Enter in the search box acts on row 0 when nothing is selected.
-                ActivateRow(Math.Max(0, list.SelectedIndex), e.Shift ? ExecMode.Copy : ExecMode.Paste);
+                // Enter in the search box acts on row 0 when nothing is selected, on the tabs that
+                // show the list.
+                if (tab < 2) ActivateRow(Math.Max(0, list.SelectedIndex), e.Shift ? ExecMode.Copy : ExecMode.Paste);
             }
         }
 
@@ -1700,7 +1703,9 @@ namespace ClipStock
             g.Deleted = true; g.Updated = now;
             foreach (var s in items) { s.Deleted = true; s.Updated = now; }
             SaveSnippets();
-            // There is one group fewer after the delete, so the index is clamped to Count - 2.
+            // A tab deleted left of the open one moves it down by one. There is one group fewer
+            // after the delete, so the index is clamped to Count - 2.
+            if (i < groupIndex) groupIndex--;
             groupIndex = Math.Max(0, Math.Min(groupIndex, gs.Count - 2));
             RefreshView(0);
         }
@@ -2183,7 +2188,7 @@ namespace ClipStock
                 // WM_NCHITTEST packs signed 16-bit screen coordinates into LParam. The short casts
                 // keep negative X or Y on monitors left of or above the primary screen. For
                 // example, a low word of 0xFFF6 becomes -10, not 65526.
-                Point p = PointToClient(new Point((short)(m.LParam.ToInt32() & 0xFFFF), (short)(m.LParam.ToInt32() >> 16)));
+                Point p = PointToClient(new Point((short)((int)m.LParam.ToInt64() & 0xFFFF), (short)((int)m.LParam.ToInt64() >> 16)));
                 bool right = p.X >= Width - 5, bottom = p.Y >= Height - 5, left = p.X <= 4;
                 // Corners are tested before single edges. Otherwise the bottom-right corner would
                 // be reported as plain HTBOTTOM or HTRIGHT and allow only one-axis resizing.

@@ -215,8 +215,9 @@ public class RateBar : Panel {
           new Rectangle(8, 0, Width - 16, Height), Theme.SubText,
           TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter
           | TextFormatFlags.WordBreak);
-        // With no rate yet, the whole area becomes the refresh target and the fee target is
+        // With no rate yet, the whole area becomes the refresh target and the other targets are
         // removed.
+        row1 = row2 = Rectangle.Empty;
         row3 = new Rectangle(0, 0, Width, Height); // 1 行まるごと「更新」の当たり
         feeRect = Rectangle.Empty;
         return;

@@ -78,6 +78,8 @@ namespace ClipStock
             // it can redraw around it.
             if (had != (sales.Count > 0) && Parent != null) Parent.Invalidate();
             Measure();
+            // A set that now fits sits still from x = 2 again.
+            if (!Scrolling) offset = 0;
             // 見えていて帯からはみ出すときだけタイマーを動かす。
             bool run = Visible && Scrolling;
             if (run && !anim.Enabled) { lastTick = DateTime.UtcNow; anim.Start(); }

@@ -312,10 +312,10 @@ namespace ClipStock {
             loadingRule = true;
             lRules.Items.Clear();
             foreach (FormatRule r in rules) lRules.Items.Add(r.Name);
-            // The current auto-format choice is kept by name across the rebuild; before the combo
-            // has a real selection it falls back to the saved setting. If the name no longer
-            // exists, IndexOf gives -1 and Max turns that into 0, "(none)".
-            string prev = cbAuto.SelectedIndex > 0 ? (string)cbAuto.SelectedItem : s.AutoFormat;
+            // The current auto-format choice is kept by name across the rebuild, "(none)" as "";
+            // before the combo is first filled it falls back to the saved setting. If the name no
+            // longer exists, IndexOf gives -1 and Max turns that into 0, "(none)".
+            string prev = cbAuto.SelectedIndex < 0 ? s.AutoFormat : cbAuto.SelectedIndex > 0 ? (string)cbAuto.SelectedItem : "";
             cbAuto.Items.Clear();
             cbAuto.Items.Add("（しない）");
             foreach (FormatRule r in rules) cbAuto.Items.Add(r.Name);
@@ -355,7 +355,8 @@ namespace ClipStock {
             r.RemoveBlankLines = cNoBlank.Checked; r.ToHankaku = cHan.Checked;
             // The list item is renamed only when it differs, and under loadingRule, because
             // setting Items[i] can fire SelectedIndexChanged and reload the fields during typing.
-            if ((string)lRules.Items[i] != r.Name) { loadingRule = true; lRules.Items[i] = r.Name; loadingRule = false; }
+            // The auto-format combo, which has "(none)" first, takes the new name too.
+            if ((string)lRules.Items[i] != r.Name) { loadingRule = true; lRules.Items[i] = r.Name; cbAuto.Items[i + 1] = r.Name; loadingRule = false; }
         }
 
         private void BuildData() {
@@ -406,8 +407,11 @@ namespace ClipStock {
             // Both paths are made absolute and lose any trailing backslash before a
             // case-insensitive compare, so "D:\Data\" and "d:\data" count as the same folder and
             // trigger no migration.
-            bool dirChanged = !string.Equals(Path.GetFullPath(newDir).TrimEnd('\\'),
-                Path.GetFullPath(s.DataDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+            bool dirChanged;
+            try {
+                dirChanged = !string.Equals(Path.GetFullPath(newDir).TrimEnd('\\'),
+                    Path.GetFullPath(s.DataDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+            } catch (Exception ex) { Dq.Message(this, "フォルダを作れませんでした。\n" + ex.Message); return; }
             if (dirChanged) {
                 // This only picks the confirm text; the merge itself happens below, after all
                 // inputs have been checked.
@@ -455,9 +459,9 @@ namespace ClipStock {
             // The rule being edited is flushed once more so its latest field values are in the
             // list before it replaces s.FormatRules.
             StoreRule();
-            // The edited copies replace the stored list only here; until then Cancel or Close
-            // leaves the settings unchanged.
-            s.FormatRules = rules;
+            // Copies of the edited rules replace the stored list only here; until then, and after
+            // it, Cancel or Close leaves the settings unchanged.
+            s.FormatRules = rules.ConvertAll(r => Json.Deserialize<FormatRule>(Json.Serialize(r)));
             // Index 0 is the "(none)" entry and is stored as an empty string, not as its label.
             s.AutoFormat = cbAuto.SelectedIndex > 0 ? (string)cbAuto.SelectedItem : "";
             s.MirrorBackupDir = tMirror.Text.Trim();

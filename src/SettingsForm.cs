@@ -383,9 +383,9 @@ namespace ClipStock
             loadingRule = true;
             lRules.Items.Clear();
             foreach (FormatRule r in rules) lRules.Items.Add(r.Name);
-            // The auto choice is kept by name across refreshes. A choice of index 0 falls back to
-            // the saved AutoFormat.
-            string cur = cbAuto.SelectedIndex > 0 ? (string)cbAuto.SelectedItem : s.AutoFormat;
+            // The auto choice is kept by name across refreshes, and index 0 stays "none". Before
+            // the combo is first filled, the saved AutoFormat is used.
+            string cur = cbAuto.SelectedIndex < 0 ? s.AutoFormat : cbAuto.SelectedIndex > 0 ? (string)cbAuto.SelectedItem : "";
             cbAuto.Items.Clear();
             cbAuto.Items.Add(Lang.T("（しない）"));
             foreach (FormatRule r in rules) cbAuto.Items.Add(r.Name);
@@ -433,8 +433,9 @@ namespace ClipStock
             r.RemoveBlankLines = cNoBlank.Checked;
             r.ToHankaku = cHan.Checked;
             // The list item is replaced only when the text differs, and with the flag raised so
-            // selection events from the replacement do not store again.
-            if ((string)lRules.Items[i] != r.Name) { loadingRule = true; lRules.Items[i] = r.Name; loadingRule = false; }
+            // selection events from the replacement do not store again. The auto-format combo,
+            // which has "none" first, takes the new name too.
+            if ((string)lRules.Items[i] != r.Name) { loadingRule = true; lRules.Items[i] = r.Name; cbAuto.Items[i + 1] = r.Name; loadingRule = false; }
         }
 
         #endregion
@@ -501,7 +502,9 @@ namespace ClipStock
             if (dir == "") { Dq.Message(this, Lang.T("定型文の保存先を指定してください。")); ShowPage("data"); return; }
             // Full path without a trailing backslash, compared case-insensitively, so "D:\x\" and
             // "d:\X" count as the same folder and do not trigger a move.
-            string newDir = Path.GetFullPath(dir).TrimEnd('\\');
+            string newDir;
+            try { newDir = Path.GetFullPath(dir).TrimEnd('\\'); }
+            catch (Exception e) { Dq.Message(this, Lang.T("フォルダを作れませんでした。\n") + e.Message); return; }
             bool movedSnippets = !string.Equals(newDir, Path.GetFullPath(s.DataDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
             if (movedSnippets)
             {
@@ -560,8 +563,8 @@ namespace ClipStock
             // Writes the visible fields into the selected rule once more, so the list matches the
             // screen.
             StoreRule();
-            // From here the settings hold the same list object that this form edits.
-            s.FormatRules = rules;
+            // The settings get copies, so edits made later in this form wait for the next save.
+            s.FormatRules = rules.ConvertAll(r => Json.Deserialize<FormatRule>(Json.Serialize(r)));
             // Index 0 is the "none" entry, stored as an empty string.
             s.AutoFormat = cbAuto.SelectedIndex > 0 ? (string)cbAuto.SelectedItem : "";
             s.MirrorBackupDir = tMirror.Text.Trim();

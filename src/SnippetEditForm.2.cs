@@ -68,7 +68,7 @@ namespace ClipStock
                 {
                     // The clipboard can throw when another process holds it; the error is ignored
                     // and nothing changes.
-                    if (Clipboard.ContainsImage()) { newImage = Clipboard.GetImage(); pic.Image = newImage; imageRemoved = false; }
+                    if (Clipboard.ContainsImage()) { Image old = pic.Image; newImage = Clipboard.GetImage(); pic.Image = newImage; imageRemoved = false; if (old != null) old.Dispose(); }
                     else Dq.Message(this, "クリップボードに画像がありません。");
                 }
                 catch { }
@@ -79,14 +79,14 @@ namespace ClipStock
                 {
                     if (dlg.ShowDialog(this) == DialogResult.OK)
                     {
-                        try { newImage = MainForm.LoadImage(dlg.FileName); pic.Image = newImage; imageRemoved = false; }
+                        try { Image old = pic.Image; newImage = MainForm.LoadImage(dlg.FileName); pic.Image = newImage; imageRemoved = false; if (old != null) old.Dispose(); }
                         catch (Exception ex) { Dq.Message(this, "画像を読み込めませんでした。\n" + ex.Message); }
                     }
                 }
             });
             Btn(w, "外す", 360, 386, delegate
             {
-                newImage = null; pic.Image = null; imageRemoved = true;
+                Image old = pic.Image; newImage = null; pic.Image = null; imageRemoved = true; if (old != null) old.Dispose();
             });
 
             Btn(this, "保存", 300, 474, delegate { Save(); });

@@ -64,7 +64,7 @@ namespace ClipStock {
 				try {
 					// Clipboard access can throw while another process holds it; the click is then
 					// ignored.
-					if (Clipboard.ContainsImage()) { newImage = Clipboard.GetImage(); pic.Image = newImage; imageRemoved = false; }
+					if (Clipboard.ContainsImage()) { Image old = pic.Image; newImage = Clipboard.GetImage(); pic.Image = newImage; imageRemoved = false; if (old != null) old.Dispose(); }
 					else Dq.Message(this, Lang.T("クリップボードに画像がありません。"));
 				} catch { }
 			});
@@ -72,13 +72,13 @@ namespace ClipStock {
 				using (OpenFileDialog dlg = new OpenFileDialog()) {
 					dlg.Filter = Lang.T("画像|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.webp");
 					if (dlg.ShowDialog(this) == DialogResult.OK) {
-						try { newImage = MainForm.LoadImage(dlg.FileName); pic.Image = newImage; imageRemoved = false; }
+						try { Image old = pic.Image; newImage = MainForm.LoadImage(dlg.FileName); pic.Image = newImage; imageRemoved = false; if (old != null) old.Dispose(); }
 						catch (Exception ex) { Dq.Message(this, Lang.T("画像を読み込めませんでした。\n") + ex.Message); }
 					}
 				}
 			});
 			Btn(w, Lang.T("外す"), 360, 386, delegate {
-				newImage = null; pic.Image = null; imageRemoved = true;
+				Image old = pic.Image; newImage = null; pic.Image = null; imageRemoved = true; if (old != null) old.Dispose();
 			});
 
 			Btn(this, Lang.T("保存"), 300, 474, delegate { Save(); });

@@ -47,7 +47,7 @@ namespace ClipStock
                 Text = Lang.T("差し込み：[クリップボード自動挿入]  {date}  {time}\nCtrl+Enter で保存 ／ Esc で取り消し") };
             pic = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(Theme.Px(64), Theme.Px(44)), BorderStyle = BorderStyle.FixedSingle };
             bPasteImg = new FlatBtn(Lang.T("画像を貼る")); bPasteImg.Click += (s, e) => PasteImage();
-            bRemoveImg = new FlatBtn(Lang.T("画像を外す")); bRemoveImg.Click += (s, e) => { SetImage(null); ImageRemoved = true; };
+            bRemoveImg = new FlatBtn(Lang.T("画像を外す")); bRemoveImg.Click += (s, e) => { SetImage(null); if (NewImage != null) { NewImage.Dispose(); NewImage = null; } ImageRemoved = true; };
             bSave = new FlatBtn(Lang.T("保存")) { Checked = true, Width = Theme.Px(70) }; bSave.Click += (s, e) => { if (SaveRequested != null) SaveRequested(); };
             bCancel = new FlatBtn(Lang.T("キャンセル")); bCancel.Click += (s, e) => { if (CancelRequested != null) CancelRequested(); };
             Controls.AddRange(new Control[] { head, groupLabel, group, title, body, hint, pic, bPasteImg, bRemoveImg, bSave, bCancel });

@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using ClipStock;
 using Xunit;
 
@@ -197,6 +200,26 @@ namespace ClipStock.Tests
             Assert.Equal("1÷0", expr);
         }
 
+        [Fact]
+        public void ADisplayTooNarrowForTwoCharactersStillDraws()
+        {
+            string copied;
+            CalcPanel p = Typed("12+3", out copied);
+            var display = (Control)typeof(CalcPanel).GetField("display", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p);
+            p.Width = 30;
+            display.Height = 80;
+            Exception err = null;
+            var paint = new Thread(() =>
+            {
+                try { using (var b = new Bitmap(30, 80)) display.DrawToBitmap(b, new Rectangle(0, 0, 30, 80)); }
+                catch (Exception e) { err = e; }
+            });
+            paint.IsBackground = true;
+            paint.Start();
+            Assert.True(paint.Join(5000));
+            Assert.Null(err);
+        }
+
         [Theory]
         [InlineData("1-1/3000000000000000", "1")]
         [InlineData("0-1/3000000000000000", "0")]
@@ -301,6 +324,29 @@ namespace ClipStock.Tests
                 Assert.Equal("live,entry,later", Ids(active));
                 Assert.Equal("あと13時間", SaleFeed.Remain(active[0], Now));
                 Assert.Equal("明日9時から", SaleFeed.Remain(active[2], Now));
+            }
+        }
+
+        [Fact]
+        public void AStripThatNoLongerScrollsStartsAtItsFirstChip()
+        {
+            using (var home = new TempHome(typeof(SaleFeed)))
+            {
+                home.Write("sales.json", "{\"sales\":[" + Sale("a", "rakuten", "event", "2026-01-01T00:00:00+09:00", "2099-01-01T00:00:00+09:00", null) + ","
+                    + Sale("b", "yahoo", "event", "2026-01-01T00:00:00+09:00", "2099-01-01T00:00:00+09:00", null) + "]}");
+                SaleFeed.LoadCache();
+                using (var form = new Form { Width = 400, Height = 100 })
+                {
+                    var ticker = new SaleTicker { Width = 60 };
+                    form.Controls.Add(ticker);
+                    form.Show();
+                    var offset = typeof(SaleTicker).GetField("offset", BindingFlags.Instance | BindingFlags.NonPublic);
+                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    while ((float)offset.GetValue(ticker) < 5 && sw.ElapsedMilliseconds < 5000) { Application.DoEvents(); Thread.Sleep(10); }
+                    Assert.True((float)offset.GetValue(ticker) >= 5);
+                    ticker.Width = 5000;
+                    Assert.Equal(0f, (float)offset.GetValue(ticker));
+                }
             }
         }
 

@@ -425,6 +425,13 @@ while True:
                 Key(f, Keys.Control | Keys.F);
                 Field<TextBox>(f, "search").Text = "b";
                 Assert.Equal(new[] { "blueberry", "banana" }, Rows(f));
+                // A search that finds nothing drops the selection and says so.
+                var list = Field<ClipList>(f, "list");
+                int changes = 0;
+                list.SelectionChanged += delegate { changes++; };
+                Field<TextBox>(f, "search").Text = "zzz";
+                Assert.Equal(1, changes);
+                Field<TextBox>(f, "search").Text = "b";
                 // Down in the search box goes to the first row of the list.
                 Call(f, "SearchKeyDown", Field<TextBox>(f, "search"), new KeyEventArgs(Keys.Down));
                 Key(f, Keys.Down);
@@ -436,6 +443,24 @@ while True:
                 Key(f, Keys.Escape);
                 Key(f, Keys.Delete);
                 Assert.Equal(new[] { "banana", "apple" }, f.Hist.Db.Items.Select(h => h.Text).ToArray());
+            });
+        }
+
+        [Fact]
+        public void Job8_AnImageRemovedInTheEditorIsNotSaved()
+        {
+            OnUi(start =>
+            {
+                MainForm f = start(null);
+                f.ShowMain(true);
+                using (var b = new Bitmap(4, 3)) f.NewSnippet("body", b);
+                var editor = Field<SnippetEditorPanel>(f, "editor");
+                Assert.True(editor.HasImage);
+                typeof(Control).GetMethod("OnClick", Any).Invoke(Field<FlatBtn>(editor, "bRemoveImg"), new object[] { EventArgs.Empty });
+                Snippet s = editor.Target;
+                Call(f, "SaveEdit");
+                Assert.Equal("body", s.Body);
+                Assert.Null(s.ImageFile);
             });
         }
 
@@ -461,6 +486,9 @@ while True:
                 var files = new List<string>();
                 Pump(() => { try { files = Clipboard.GetFileDropList().Cast<string>().ToList(); } catch { } return files.Count > 0; });
                 Assert.Equal(f.Hist.Db.Items.Where(h => h.IsImage).Select(h => f.Hist.ImagePath(h)), files);
+                // Enter in the search box pastes nothing from the hidden history list.
+                Call(f, "SearchKeyDown", Field<TextBox>(f, "search"), new KeyEventArgs(Keys.Return));
+                Assert.NotEqual("text", Clip());
             });
         }
 

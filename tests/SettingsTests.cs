@@ -39,15 +39,21 @@ namespace ClipStock.Tests
 
         static void Click(Control root, string text)
         {
+            if (!TryClick(root, text)) throw new InvalidOperationException("no button " + text);
+        }
+
+        static bool TryClick(Control root, string text)
+        {
             foreach (Control c in root.Controls)
             {
-                if (c is DqButton && c.Text == text)
+                if (c is DqButton && c.Text == text && c.Visible)
                 {
                     typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
-                    return;
+                    return true;
                 }
+                if (TryClick(c, text)) return true;
             }
-            throw new InvalidOperationException("no button " + text);
+            return false;
         }
 
         [Fact]
@@ -82,6 +88,22 @@ namespace ClipStock.Tests
                     }
                     Assert.Equal("dark-blue", main.S.ThemeName);
                     Assert.Equal("dark-blue", SettingsStore.Load().ThemeName);
+
+                    // The rule chosen for auto format is renamed, then "none" is chosen and a rule added.
+                    using (var f = new SettingsForm(main, "format"))
+                    {
+                        f.Show();
+                        var auto = Field<ComboBox>(f, "cbAuto");
+                        auto.SelectedIndex = 2;
+                        Field<ListBox>(f, "lRules").SelectedIndex = 1;
+                        Field<TextBox>(f, "tRuleName").Text = "renamed";
+                        Click(f, Lang.T("保存"));
+                        Assert.Equal("renamed", SettingsStore.Load().AutoFormat);
+                        auto.SelectedIndex = 0;
+                        Click(f, Lang.T("追加"));
+                        Click(f, Lang.T("保存"));
+                        Assert.Equal("", SettingsStore.Load().AutoFormat);
+                    }
                 }
                 finally
                 {
