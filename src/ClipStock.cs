@@ -546,7 +546,7 @@ namespace ClipStock
                 saveTimer.Start();
                 // The selected row index is kept, so the list doesn't jump to the top on every
                 // copy.
-                if (Visible && (tab == 0 || tab == 2)) RefreshView(list.SelectedIndex);
+                if (Visible && (tab == TabHist || tab == TabImage)) RefreshView(list.SelectedIndex);
                 ShowStatus(null);
             }
             catch (Exception e) { Util.Log("クリップボード読込: " + e); }
@@ -831,7 +831,7 @@ namespace ClipStock
         {
             var texts = new List<string>();
             var all = new List<object>();
-            if (tab == 0)
+            if (tab == TabHist)
             {
                 foreach (HistoryItem item in Hist.Db.Items) all.Add(item);
             }
@@ -1016,7 +1016,7 @@ namespace ClipStock
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
             // Typed characters go to the calculator only while no editor or search box has them.
-            if (tab == 3 && !editing && !search.Focused && !TestNoKeys && calcPanel.TypeChar(e.KeyChar))
+            if (tab == TabCalc && !editing && !search.Focused && !TestNoKeys && calcPanel.TypeChar(e.KeyChar))
             {
                 e.Handled = true;
                 return;
@@ -1041,7 +1041,7 @@ namespace ClipStock
             }
 
             // Calculator shortcuts apply only while the search box is hidden.
-            if (tab == 3 && !search.Visible)
+            if (tab == TabCalc && !search.Visible)
             {
                 if (keyData == Keys.Enter) { calcPanel.Press("="); return true; }
                 if (keyData == Keys.Back) { calcPanel.Press("⌫"); return true; }
@@ -1069,7 +1069,7 @@ namespace ClipStock
             if (keyData == (Keys.Control | Keys.F)) { OpenSearch(); return true; }
             if (search.Focused) return base.ProcessCmdKey(ref msg, keyData);
             // The list keys below apply only to the history and snippet tabs.
-            if (tab == 2 || tab == 3) return base.ProcessCmdKey(ref msg, keyData);
+            if (tab == TabImage || tab == TabCalc) return base.ProcessCmdKey(ref msg, keyData);
 
             switch (key)
             {
@@ -1116,7 +1116,7 @@ namespace ClipStock
                     DeleteSelected();
                     return true;
                 case Keys.F2:
-                    if (tab == 1) EditSelectedSnippet();
+                    if (tab == TabSnip) EditSelectedSnippet();
                     return true;
                 case Keys.Apps:
                     if (list.SelectedIndex >= 0)
@@ -1124,7 +1124,7 @@ namespace ClipStock
                     return true;
             }
 
-            if (keyData == (Keys.Control | Keys.N) && tab == 1) { NewSnippet(null, null); return true; }
+            if (keyData == (Keys.Control | Keys.N) && tab == TabSnip) { NewSnippet(null, null); return true; }
 
             // 見出しの数字・英字で直接選ぶ
             string label = null;
@@ -1210,7 +1210,7 @@ namespace ClipStock
             infoLabel = new Label { AutoSize = false, Dock = DockStyle.Fill, Font = Theme.SmallFont, TextAlign = ContentAlignment.MiddleRight, Cursor = Cursors.Hand };
             infoLabel.MouseDown += delegate (object s, MouseEventArgs e)
             {
-                if (tab == 1) ShowGroupMenu(); else DragWindow(s, e);
+                if (tab == TabSnip) ShowGroupMenu(); else DragWindow(s, e);
             };
             prevBtn = new FlatBtn("◀");
             prevBtn.Width = Theme.Px(20);
@@ -1663,7 +1663,7 @@ namespace ClipStock
             // Any mode other than "normal" keeps the window on top.
             TopMost = S.WindowMode != "normal";
             int pct = S.WindowOpacity <= 0 ? 90 : S.WindowOpacity;
-            if (tab == 3) pct = 100;           // 電卓は透かさない
+            if (tab == TabCalc) pct = 100;           // 電卓は透かさない
             // Unset opacity means 90%. The value is clamped to 30–100%, so 20 gives 0.30, and the
             // calculator tab is always 100%.
             double op = Math.Max(30, Math.Min(100, pct)) / 100.0;
@@ -1772,8 +1772,8 @@ namespace ClipStock
             if (TestNoFocus) return;
             Native.ForceForeground(Handle);
             Activate();
-            if (tab == 2) imageView.Focus();
-            else if (tab == 3) calcPanel.Focus();
+            if (tab == TabImage) imageView.Focus();
+            else if (tab == TabCalc) calcPanel.Focus();
             else list.Focus();
         }
 
@@ -1873,15 +1873,15 @@ namespace ClipStock
             // Marks belong to one tab's items; they are dropped on switching.
             marked.Clear();
             RefreshView(0);
-            if (tab == 2) imageView.Focus();
-            else if (tab == 3) calcPanel.Focus();
+            if (tab == TabImage) imageView.Focus();
+            else if (tab == TabCalc) calcPanel.Focus();
             else list.Focus();
         }
 
         void Page(int d)
         {
-            if (tab == 0) { histPage += d; RefreshView(0); }
-            else if (tab == 1)
+            if (tab == TabHist) { histPage += d; RefreshView(0); }
+            else if (tab == TabSnip)
             {
                 if (search.Visible && search.Text != "") { snipPage += d; RefreshView(0); return; }
                 var groups = Snips.Db.LiveGroups();
@@ -1930,22 +1930,22 @@ namespace ClipStock
             // Beyond 400 cached thumbnails the cache is emptied and rebuilt on demand.
             if (thumbCache.Count > 400) ClearThumbs();   // 開いている間に増えすぎないように
             ApplyWindowMode();
-            tabHist.Checked = tab == 0; tabSnip.Checked = tab == 1; tabImg.Checked = tab == 2; tabCalc.Checked = tab == 3;
+            tabHist.Checked = tab == TabHist; tabSnip.Checked = tab == TabSnip; tabImg.Checked = tab == TabImage; tabCalc.Checked = tab == TabCalc;
             tabHist.Invalidate(); tabSnip.Invalidate(); tabImg.Invalidate(); tabCalc.Invalidate();
-            if (editing && tab != 1) EndEdit();
-            list.Visible = tab < 2 && !editing;
-            imagePanel.Visible = tab == 2;
-            calcPanel.Visible = tab == 3;
-            snipBar.Visible = tab == 1;
-            pageBar.Visible = tab < 2 && !editing;
-            list.AllowDrag = tab == 1 && !(search.Visible && search.Text != "");
-            list.EmptyText = tab == 1 ? Lang.T("まだ定型文がありません\n上の「＋ 新しい定型文」から追加できます") : Lang.T("（なし）");
-            prevBtn.Visible = nextBtn.Visible = tab < 2;
-            groupTabs.Visible = tab == 1;
+            if (editing && tab != TabSnip) EndEdit();
+            list.Visible = tab < TabImage && !editing;
+            imagePanel.Visible = tab == TabImage;
+            calcPanel.Visible = tab == TabCalc;
+            snipBar.Visible = tab == TabSnip;
+            pageBar.Visible = tab < TabImage && !editing;
+            list.AllowDrag = tab == TabSnip && !(search.Visible && search.Text != "");
+            list.EmptyText = tab == TabSnip ? Lang.T("まだ定型文がありません\n上の「＋ 新しい定型文」から追加できます") : Lang.T("（なし）");
+            prevBtn.Visible = nextBtn.Visible = tab < TabImage;
+            groupTabs.Visible = tab == TabSnip;
 
-            if (tab == 3) { if (preview != null) preview.Hide(); return; }
+            if (tab == TabCalc) { if (preview != null) preview.Hide(); return; }
 
-            if (tab == 2)
+            if (tab == TabImage)
             {
                 RefreshImages();
                 infoLabel.Text = Lang.T("画像 ") + Hist.Db.Items.FindAll(h => h.IsImage).Count + Lang.T("枚");
@@ -1953,7 +1953,7 @@ namespace ClipStock
             }
 
             var rows = new List<RowItem>();
-            if (tab == 0)
+            if (tab == TabHist)
             {
                 var items = FilteredHistory();      // 検索結果もページ送りする
                 int pages = PageCount(items.Count);
@@ -2178,7 +2178,7 @@ namespace ClipStock
             if (Snips != null && Snips.Offline) parts.Add(Lang.T("⚠保存先に未接続（このPCに一時保存中）"));
             else if (Snips != null && Snips.LastError != null) parts.Add(Lang.T("⚠定型文の保存を保留中"));
             statusLabel.Text = parts.Count == 0
-                ? (tab == 3 ? Lang.T("テンキーで入力  Enter:＝  Del:クリア  Ctrl+C:答え") : Lang.T("Esc:閉じる  Tab:切替  Ctrl+F:検索"))
+                ? (tab == TabCalc ? Lang.T("テンキーで入力  Enter:＝  Del:クリア  Ctrl+C:答え") : Lang.T("Esc:閉じる  Tab:切替  Ctrl+F:検索"))
                 : string.Join(" / ", parts.ToArray());
         }
 
@@ -2200,7 +2200,7 @@ namespace ClipStock
                     }
                     return;
                 }
-                if (Snips.CheckExternalChange() && Visible && tab == 1) RefreshView(list.SelectedIndex);
+                if (Snips.CheckExternalChange() && Visible && tab == TabSnip) RefreshView(list.SelectedIndex);
             }
             catch (Exception e) { Util.Log("同期確認: " + e.Message); }
         }
@@ -2212,7 +2212,7 @@ namespace ClipStock
             if (e.KeyCode == Keys.Down)
             {
                 e.Handled = true;
-                if (tab == 2) imageView.Focus(); else { list.Focus(); list.SelectedIndex = 0; }
+                if (tab == TabImage) imageView.Focus(); else { list.Focus(); list.SelectedIndex = 0; }
                 return;
             }
             if (e.KeyCode == Keys.Return)
@@ -2220,7 +2220,7 @@ namespace ClipStock
                 e.Handled = true; e.SuppressKeyPress = true;
                 // Enter in the search box uses the selected row, or the first row when none is
                 // selected, on the tabs that show the list.
-                if (tab < 2) ActivateRow(Math.Max(0, list.SelectedIndex), e.Shift ? ExecMode.Copy : ExecMode.Paste);
+                if (tab < TabImage) ActivateRow(Math.Max(0, list.SelectedIndex), e.Shift ? ExecMode.Copy : ExecMode.Paste);
             }
         }
 
@@ -2295,7 +2295,7 @@ namespace ClipStock
         void BeginEdit(Snippet s, bool isNew, Image image)
         {
             if (preview != null) preview.Hide();
-            if (tab != 1) { tab = 1; RefreshView(0); }
+            if (tab != TabSnip) { tab = TabSnip; RefreshView(0); }
             if (!Visible) ShowMain(true);
             editing = true;
             list.Visible = false;
@@ -2310,9 +2310,9 @@ namespace ClipStock
             if (!editing) return;
             editing = false;
             editor.End();
-            list.Visible = tab < 2;
-            pageBar.Visible = tab < 2;
-            snipBar.Visible = tab == 1;
+            list.Visible = tab < TabImage;
+            pageBar.Visible = tab < TabImage;
+            snipBar.Visible = tab == TabSnip;
             list.Focus();
         }
 
@@ -2446,7 +2446,7 @@ namespace ClipStock
 
         void MoveSnippetByDrag(int fromRow, int toRow)
         {
-            if (tab != 1 || multiMode) return;
+            if (tab != TabSnip || multiMode) return;
             var groups = Snips.Db.LiveGroups();
             string gid = groups[Math.Max(0, Math.Min(groupIndex, groups.Count - 1))].Id;
             var items = Snips.Db.LiveSnippets(gid);
@@ -3041,7 +3041,7 @@ namespace ClipStock
             }));
             items.Add(Item(Lang.T("履歴の複数選択"), multiMode, () =>
             {
-                if (tab == 2) SwitchTab(0);
+                if (tab == TabImage) SwitchTab(TabHist);
                 ShowMain(true);
                 SetMulti(!multiMode);
             }));
