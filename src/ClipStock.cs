@@ -1980,17 +1980,17 @@ namespace ClipStock
             {
                 var groups = Snips.Db.LiveGroups();
                 groupIndex = Math.Max(0, Math.Min(groupIndex, groups.Count - 1));
-                List<Snippet> list;
+                List<Snippet> snippets;
                 string what;
                 if (search.Visible && search.Text != "")
                 {
                     // Search covers every group; deleted snippets are excluded.
-                    list = Snips.Db.Snippets.FindAll(s => !s.Deleted && Match((s.Title ?? "") + " " + s.Body));
+                    snippets = Snips.Db.Snippets.FindAll(s => !s.Deleted && Match((s.Title ?? "") + " " + s.Body));
                     what = Lang.T("検索");
                 }
                 else
                 {
-                    list = Snips.Db.LiveSnippets(groups[groupIndex].Id);
+                    snippets = Snips.Db.LiveSnippets(groups[groupIndex].Id);
                     what = "【" + groups[groupIndex].Name + "】";
                 }
                 var groupNames = groups.ConvertAll(g => g.Name);
@@ -1998,22 +1998,22 @@ namespace ClipStock
                 groupTabs.SetTabs(groupNames, search.Visible && search.Text != "" ? -1 : groupIndex);
 
                 // 検索中もページ送りする
-                int pages = PageCount(list.Count);
+                int pages = PageCount(snippets.Count);
                 // Snippet pages clamp instead of wrapping, which is what turns int.MaxValue into
                 // the last page.
                 snipPage = Math.Max(0, Math.Min(snipPage, pages - 1));
                 int sStart = snipPage * PageSize;
-                int sEnd = Math.Min(list.Count, sStart + PageSize);
+                int sEnd = Math.Min(snippets.Count, sStart + PageSize);
                 for (int i = sStart; i < sEnd; i++)
                 {
-                    Snippet s = list[i];
+                    Snippet s = snippets[i];
                     var row = new RowItem { Key = KeyLabels[i - sStart], Tag = s, Text = s.DisplayText,
                         Pinned = s.Pinned || marked.Contains(s) };
                     if (!string.IsNullOrEmpty(s.ImageFile)) row.Thumb = Thumb(Snips.ImagePath(s.ImageFile));
                     rows.Add(row);
                 }
                 infoLabel.Text = what + (pages > 1 ? " " + (snipPage + 1) + "/" + pages : "")
-                    + "  (" + list.Count + ")";
+                    + "  (" + snippets.Count + ")";
             }
 
             // The selection is clamped to the new rows; an empty list still passes 0.
