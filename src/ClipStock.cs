@@ -1253,7 +1253,7 @@ namespace ClipStock
             bCopy.Height = Theme.Px(22);
             // The copy button spans the bar, at least 120 px wide, pushing the other buttons to
             // the next row.
-            imgBar.Resize += (s2, e2) => bCopy.Width = Math.Max(120, imgBar.ClientSize.Width - 10);
+            imgBar.Resize += (s, e) => bCopy.Width = Math.Max(120, imgBar.ClientSize.Width - 10);
             bCopy.Click += delegate { CopyCheckedImages(); };
             var bAll = new FlatBtn(Lang.T("全部チェック"));
             bAll.Click += delegate
