@@ -1568,12 +1568,12 @@ namespace ClipStock
 
         void MoveSnippet(Snippet s, int dir)
         {
-            var list0 = Snips.Db.LiveSnippets(s.GroupId);
-            int i = list0.IndexOf(s), j = i + dir;
-            if (i < 0 || j < 0 || j >= list0.Count) return;
+            var items = Snips.Db.LiveSnippets(s.GroupId);
+            int i = items.IndexOf(s), j = i + dir;
+            if (i < 0 || j < 0 || j >= items.Count) return;
             // Moves never cross between pinned and unpinned items.
-            if (list0[i].Pinned != list0[j].Pinned) return;      // 固定／通常には行き来しない
-            foreach (var x in Util.Reorder(list0, i, j, sn => sn.Order, (sn, v) => sn.Order = v))
+            if (items[i].Pinned != items[j].Pinned) return;      // 固定／通常には行き来しない
+            foreach (var x in Util.Reorder(items, i, j, sn => sn.Order, (sn, v) => sn.Order = v))
                 x.Updated = Util.Now();
             SaveSnippets();
             // The selection follows the moved row.
@@ -1587,18 +1587,18 @@ namespace ClipStock
             var gs = Snips.Db.LiveGroups();
             var gid = gs[Math.Max(0, Math.Min(groupIndex, gs.Count - 1))].Id;
             // 固定行を掴んでいるときは、固定の中だけを移動対象にする（そのまま通常の中へ落とすと固定が崩れるため）
-            var list0 = Snips.Db.LiveSnippets(gid);
+            var items = Snips.Db.LiveSnippets(gid);
             // Row numbers are relative to the page, so the page offset is added. For example, row
             // 2 on page 1 is index 38.
             int idxFrom = snipPage * PageSize + fromRow;
             int idxTo = snipPage * PageSize + toRow;
-            if (idxFrom < 0 || idxFrom >= list0.Count) return;
-            idxTo = Math.Max(0, Math.Min(list0.Count - 1, idxTo));
+            if (idxFrom < 0 || idxFrom >= items.Count) return;
+            idxTo = Math.Max(0, Math.Min(items.Count - 1, idxTo));
             if (idxFrom == idxTo) return;
-            var moving = list0[idxFrom];
+            var moving = items[idxFrom];
             // Counting pinned items is enough to find the boundary, because all pinned items come
             // first in the list.
-            int range = list0.FindAll(x => x.Pinned).Count;    // 固定の件数さえ分かれば、固定／通常の境目が計算できる
+            int range = items.FindAll(x => x.Pinned).Count;    // 固定の件数さえ分かれば、固定／通常の境目が計算できる
             // Pinned items come first in the list, so the first "range" indices are pinned. A drag
             // must stay on its own side of that boundary.
             bool outside = moving.Pinned ? idxTo >= range : idxTo < range;
@@ -1608,8 +1608,8 @@ namespace ClipStock
                                          : "★固定の項目より上には移動できません（固定すると上に置けます）");
                 return;
             }
-            var list1 = Util.Reorder(list0, idxFrom, idxTo, sn => sn.Order, (sn, v) => sn.Order = v);
-            foreach (var s in list1) s.Updated = Util.Now();
+            var changed = Util.Reorder(items, idxFrom, idxTo, sn => sn.Order, (sn, v) => sn.Order = v);
+            foreach (var s in changed) s.Updated = Util.Now();
             SaveSnippets();
             RefreshView(idxTo - snipPage * PageSize);
             ShowStatus("並べ替えました");
@@ -2231,7 +2231,7 @@ namespace ClipStock
                 Point p;
                 Rectangle area;
                 if (S.ShowPosition == "last" && S.LastX >= 0) p = new Point(S.LastX, S.LastY);
-                else { var c = Cursor.Position; p = new Point(c.X - 12, Cursor.Position.Y - 12); }
+                else p = new Point(Cursor.Position.X - 12, Cursor.Position.Y - 12);
                 area = Screen.FromPoint(p).WorkingArea;
                 // The window is clamped into the work area of the screen under the chosen point,
                 // so it never opens off-screen or under the taskbar.
@@ -2255,9 +2255,9 @@ namespace ClipStock
             // window. The same applies below to any window of this process, such as the preview or
             // dialogs.
             if (fg == IntPtr.Zero || fg == Handle) return;
-            uint pid2;
-            Native.GetWindowThreadProcessId(fg, out pid2);
-            if ((int)pid2 == Process.GetCurrentProcess().Id) return;
+            uint pid;
+            Native.GetWindowThreadProcessId(fg, out pid);
+            if ((int)pid == Process.GetCurrentProcess().Id) return;
             string cls = Native.ClassOf(fg);
             // Taskbar, tray overflow, desktop and shell host windows are skipped, so clicking the
             // tray icon to open the list does not make the taskbar the paste target.
@@ -2757,14 +2757,14 @@ namespace ClipStock
             foreach (var k in S.Hotkeys) { if (k.StartsWith("mouse:")) mouse = k; else if (main == "") main = k; }
             var hk = new ToolStripMenuItem("呼び出しキー");
             var keyChoices = new[,] { { "double:Ctrl", "Ctrlキーを2回" }, { "double:Shift", "Shiftキーを2回" }, { "double:Alt", "Altキーを2回" }, { "Insert", "Insertキー" } };
-            bool custom = false;
+            bool isPreset = false;
             for (int i = 0; i < keyChoices.GetLength(0); i++)
             {
                 string v = keyChoices[i, 0];
-                if (main == v) custom = true;
+                if (main == v) isPreset = true;
                 hk.DropDownItems.Add(Item(keyChoices[i, 1], main == v, () => SetMainKey(v)));
             }
-            hk.DropDownItems.Add(Item("ほかのキーを指定..." + (!custom && main != "" ? "（今: " + main + "）" : ""), !custom && main != "", () => OpenSettings("key")));
+            hk.DropDownItems.Add(Item("ほかのキーを指定..." + (!isPreset && main != "" ? "（今: " + main + "）" : ""), !isPreset && main != "", () => OpenSettings("key")));
             hk.DropDownItems.Add(new ToolStripSeparator());
             hk.DropDownItems.Add(Item("マウスの戻るボタンでも呼び出す", mouse == "mouse:XButton1", () => SetMouseKey(mouse == "mouse:XButton1" ? "" : "mouse:XButton1")));
             hk.DropDownItems.Add(Item("マウスの進むボタンでも呼び出す", mouse == "mouse:XButton2", () => SetMouseKey(mouse == "mouse:XButton2" ? "" : "mouse:XButton2")));
@@ -2781,12 +2781,12 @@ namespace ClipStock
             sub.DropDownItems.Add(theme);
 
             var size = new ToolStripMenuItem("文字の大きさ");
-            int cur2 = S.TextScale <= 0 ? 100 : S.TextScale;
+            int scale = S.TextScale <= 0 ? 100 : S.TextScale;
             foreach (int s in new[] { 90, 100, 120, 140, 160 })
             {
                 int vv = s;
-                var q = s == 140 ? "特大" : s == 120 ? "大きめ" : s == 100 ? "標準" : s == 90 ? "小さめ" : "最大";
-                size.DropDownItems.Add(Item(q + "（" + s + "%）", cur2 == s, () => SetTextScale(vv)));
+                var label = s == 140 ? "特大" : s == 120 ? "大きめ" : s == 100 ? "標準" : s == 90 ? "小さめ" : "最大";
+                size.DropDownItems.Add(Item(label + "（" + s + "%）", scale == s, () => SetTextScale(vv)));
             }
             sub.DropDownItems.Add(size);
 
