@@ -137,11 +137,11 @@ namespace ClipStock
             int ord = 1;
             foreach (var r in rows)
             {
-                string titleRaw = iB < r.Count ? r[iB] : "";
-                string subRaw = (iT >= 0 && iT < r.Count) ? r[iT] : "";
+                string bodyRaw = iB < r.Count ? r[iB] : "";
+                string titleRaw = (iT >= 0 && iT < r.Count) ? r[iT] : "";
                 // A row with both body and title empty is skipped; a row with only a title is
                 // still imported.
-                if (titleRaw.Trim() == "" && subRaw.Trim() == "") continue;
+                if (bodyRaw.Trim() == "" && titleRaw.Trim() == "") continue;
                 string gname = (iG >= 0 && iG < r.Count && r[iG].Trim() != "") ? r[iG].Trim() : Lang.T("取り込み");
                 if (!groupMap.TryGetValue(gname, out var grp))
                 {
@@ -152,8 +152,8 @@ namespace ClipStock
                 }
                 var s = new Snippet { Id = Util.NewId(), GroupId = grp.Id, Order = ord++, Updated = Util.Now() };
                 // The body is unescaped before its line endings are normalised to CRLF.
-                s.Body = Unescape(titleRaw).Replace("\r\n", "\n").Replace("\n", "\r\n");
-                s.Title = Unescape(subRaw);
+                s.Body = Unescape(bodyRaw).Replace("\r\n", "\n").Replace("\n", "\r\n");
+                s.Title = Unescape(titleRaw);
                 db.Snippets.Add(s);
             }
             return db;
