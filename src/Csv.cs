@@ -14,24 +14,24 @@ namespace ClipStock
             var rows = new List<List<string>>();
             var row = new List<string>();
             var sb = new StringBuilder();
-            bool q = false;
+            bool inQuotes = false;
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
-                if (q)
+                if (inQuotes)
                 {
                     if (c == '"')
                     {
                         // Inside quotes a doubled quote is one literal quote; any other quote
                         // closes the field and the parser goes on reading plain characters.
                         if (i + 1 < text.Length && text[i + 1] == '"') { sb.Append('"'); i++; }
-                        else q = false;
+                        else inQuotes = false;
                     }
                     else sb.Append(c);
                 }
                 else
                 {
-                    if (c == '"') q = true;
+                    if (c == '"') inQuotes = true;
                     else if (c == ',') { row.Add(sb.ToString()); sb.Length = 0; }
                     else if (c == '\r') { /* skip */ }
                     else if (c == '\n') { row.Add(sb.ToString()); sb.Length = 0; rows.Add(row); row = new List<string>(); }
