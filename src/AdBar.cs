@@ -336,20 +336,20 @@ namespace ClipStock
                 using (Pen p = new Pen(hover ? Color.FromArgb(150, brand) : Theme.Line, Theme.P.Pixel ? 2 : 1)) g.DrawPath(p, gp);
             }
             g.SmoothingMode = SmoothingMode.Default;
-            TextFormatFlags f2 = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
-            Font f1 = Theme.SmallFont;
+            TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
+            Font font = Theme.SmallFont;
             int cta = 0;
             if (ad.Cta != "" && !tk)
             {
                 string s = ad.Cta + " ›";
-                Size sz = TextRenderer.MeasureText(g, s, f1, Size.Empty, f2);
+                Size sz = TextRenderer.MeasureText(g, s, font, Size.Empty, flags);
                 cta = sz.Width + 16;
                 Rectangle r = new Rectangle(body.Right - cta - 6, body.Y + (body.Height - (sz.Height + 8)) / 2, cta, sz.Height + 8);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 using (GraphicsPath gp = FlatBtn.Round(r, Theme.P.Pixel ? 3 : r.Height / 2 - 1))
                 using (SolidBrush b = new SolidBrush(hover ? ControlPaint.Dark(brand, 0.05f) : brand)) g.FillPath(b, gp);
                 g.SmoothingMode = SmoothingMode.Default;
-                TextRenderer.DrawText(g, s, f1, r, ad.Brand.IsEmpty ? Theme.P.AccentText : Color.White, f2 | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, s, font, r, ad.Brand.IsEmpty ? Theme.P.AccentText : Color.White, flags | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 // cta then includes a 10 px gap, which later narrows the text area.
                 cta += 10;
             }
@@ -370,36 +370,36 @@ namespace ClipStock
                 PlaceTicker(new Rectangle(x, body.Y + (body.Height - th) / 2, body.Right - 6 - x, th), Blend(Theme.RowA, brand, shadeA));
                 return;
             }
-            int lineH = TextRenderer.MeasureText(g, "あ", f1, Size.Empty, f2).Height + 1;
+            int lineH = TextRenderer.MeasureText(g, "あ", font, Size.Empty, flags).Height + 1;
             // Below 40 logical pixels only one line fits, so title and text share it.
             bool onlyTitle = Height < Theme.Px(40);
             int y0 = onlyTitle ? (Height - 1 - lineH) / 2 : Math.Max(1, (Height - 1 - lineH * 3) / 2);
             int right = body.Right - 6 - cta;
             if (ad.Label != "")
             {
-                Size sz = TextRenderer.MeasureText(g, ad.Label, f1, Size.Empty, f2);
+                Size sz = TextRenderer.MeasureText(g, ad.Label, font, Size.Empty, flags);
                 Rectangle r = new Rectangle(x, y0 + (lineH - sz.Height - 2) / 2, sz.Width + 6, sz.Height + 2);
                 using (Pen p = new Pen(Theme.SubText)) g.DrawRectangle(p, r);
-                TextRenderer.DrawText(g, ad.Label, f1, r, Theme.SubText, f2 | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, ad.Label, font, r, Theme.SubText, flags | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 x = r.Right + 5;
             }
             string host = "";
             try { host = new Uri(ad.Url).Host; if (host.StartsWith("www.")) host = host.Substring(4); } catch { }
-            Size hs = TextRenderer.MeasureText(g, host, f1, Size.Empty, f2);
+            Size hs = TextRenderer.MeasureText(g, host, font, Size.Empty, flags);
             // The host is shown only without a CTA button and when at least 90 px beyond its width
             // remain for the title.
             bool showHost = cta == 0 && right - x > hs.Width + 90;
             int rightEdge = showHost ? right - hs.Width - 8 : right;
-            Size ts = TextRenderer.MeasureText(g, ad.Title, f1, Size.Empty, f2);
+            Size ts = TextRenderer.MeasureText(g, ad.Title, font, Size.Empty, flags);
             int tw = Math.Min(ts.Width + 2, rightEdge - x);
-            TextRenderer.DrawText(g, ad.Title, Theme.BoldFont, new Rectangle(x, y0, tw + 8, lineH), Theme.Text, f2 | TextFormatFlags.EndEllipsis);
-            if (showHost) TextRenderer.DrawText(g, host, f1, new Rectangle(right - hs.Width, y0, hs.Width + 2, lineH), Theme.SubText, f2);
+            TextRenderer.DrawText(g, ad.Title, Theme.BoldFont, new Rectangle(x, y0, tw + 8, lineH), Theme.Text, flags | TextFormatFlags.EndEllipsis);
+            if (showHost) TextRenderer.DrawText(g, host, font, new Rectangle(right - hs.Width, y0, hs.Width + 2, lineH), Theme.SubText, flags);
             if (ad.Text == "") return;
             if (onlyTitle)
             {
                 int tx = x + tw + 8;
                 if (rightEdge - tx > 20)
-                    TextRenderer.DrawText(g, ad.Text, f1, new Rectangle(tx, y0, rightEdge - tx, lineH), Theme.SubText, f2 | TextFormatFlags.EndEllipsis);
+                    TextRenderer.DrawText(g, ad.Text, font, new Rectangle(tx, y0, rightEdge - tx, lineH), Theme.SubText, flags | TextFormatFlags.EndEllipsis);
             }
             else
             {
@@ -407,7 +407,7 @@ namespace ClipStock
                 // rather than under the label.
                 int left = ad.Thumb != null ? Height - pad * 2 - 1 + 12 : 5;
                 Rectangle r = new Rectangle(left, y0 + lineH, right - left, lineH * 2);
-                TextRenderer.DrawText(g, ad.Text, f1, r, Theme.SubText,
+                TextRenderer.DrawText(g, ad.Text, font, r, Theme.SubText,
                     TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             }
         }
