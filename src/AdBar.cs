@@ -288,11 +288,11 @@ namespace ClipStock
             Graphics g = e.Graphics;
             g.Clear(Theme.Header);
             Ad ad = Current;
-            bool tk = TickerFor(ad);
-            if (!tk && ticker != null && ticker.Visible) ticker.Visible = false;
+            bool withTicker = TickerFor(ad);
+            if (!withTicker && ticker != null && ticker.Visible) ticker.Visible = false;
             // A card with the ticker is capped at 40 logical pixels; other ads use the feed
             // height.
-            int want = Theme.Px(tk ? Math.Min(heightPx, TickerHeightPx) : heightPx);
+            int want = Theme.Px(withTicker ? Math.Min(heightPx, TickerHeightPx) : heightPx);
             // Changing Height triggers a resize repaint (ResizeRedraw), so this pass stops rather
             // than draw at the old size.
             if (Height != want) { Height = want; return; }
@@ -339,7 +339,7 @@ namespace ClipStock
             TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
             Font font = Theme.SmallFont;
             int cta = 0;
-            if (ad.Cta != "" && !tk)
+            if (ad.Cta != "" && !withTicker)
             {
                 string s = ad.Cta + " ›";
                 Size sz = TextRenderer.MeasureText(g, s, font, Size.Empty, flags);
@@ -361,7 +361,7 @@ namespace ClipStock
                 g.DrawImage(ad.Thumb, new Rectangle(x, pad, s, s));
                 x += s + 7;
             }
-            if (tk)
+            if (withTicker)
             {
                 // Same alpha as the card wash, so the ticker background blends into the card fill.
                 int shadeA = Theme.Dark ? (hover ? 44 : 26) : (hover ? 26 : 12);
