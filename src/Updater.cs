@@ -150,14 +150,14 @@ namespace ClipStock
             if (map == null) return null;
 
             UpdateInfo u = new UpdateInfo();
-            u.Version = S(map, "version");
-            u.Url = S(map, "url");
-            u.Sha256 = S(map, "sha256");
-            u.Notes = S(map, "notes") ?? "";
-            u.Signature = S(map, "signature");
+            u.Version = StringOf(map, "version");
+            u.Url = StringOf(map, "url");
+            u.Sha256 = StringOf(map, "sha256");
+            u.Notes = StringOf(map, "notes") ?? "";
+            u.Signature = StringOf(map, "signature");
 
             long size;
-            if (!Int64.TryParse(S(map, "size"), NumberStyles.Integer, CultureInfo.InvariantCulture, out size))
+            if (!Int64.TryParse(StringOf(map, "size"), NumberStyles.Integer, CultureInfo.InvariantCulture, out size))
                 return null;
             u.Size = size;
 
@@ -177,7 +177,7 @@ namespace ClipStock
             return u;
         }
 
-        private static string S(Dictionary<string, object> d, string k)
+        private static string StringOf(Dictionary<string, object> d, string k)
         {
             object o;
             // A missing key and a JSON null both give null. Numbers are converted with the
