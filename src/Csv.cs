@@ -14,24 +14,24 @@ namespace ClipStock
             var rows = new List<List<string>>();
             var row = new List<string>();
             var sb = new StringBuilder();
-            bool q = false;
+            bool inQuotes = false;
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
-                if (q)
+                if (inQuotes)
                 {
                     if (c == '"')
                     {
                         // Inside quotes a doubled quote is one literal quote; any other quote
                         // closes the field and the parser goes on reading plain characters.
                         if (i + 1 < text.Length && text[i + 1] == '"') { sb.Append('"'); i++; }
-                        else q = false;
+                        else inQuotes = false;
                     }
                     else sb.Append(c);
                 }
                 else
                 {
-                    if (c == '"') q = true;
+                    if (c == '"') inQuotes = true;
                     else if (c == ',') { row.Add(sb.ToString()); sb.Length = 0; }
                     else if (c == '\r') { /* skip */ }
                     else if (c == '\n') { row.Add(sb.ToString()); sb.Length = 0; rows.Add(row); row = new List<string>(); }
@@ -137,11 +137,11 @@ namespace ClipStock
             int ord = 1;
             foreach (var r in rows)
             {
-                string titleRaw = iB < r.Count ? r[iB] : "";
-                string subRaw = (iT >= 0 && iT < r.Count) ? r[iT] : "";
+                string bodyRaw = iB < r.Count ? r[iB] : "";
+                string titleRaw = (iT >= 0 && iT < r.Count) ? r[iT] : "";
                 // A row with both body and title empty is skipped; a row with only a title is
                 // still imported.
-                if (titleRaw.Trim() == "" && subRaw.Trim() == "") continue;
+                if (bodyRaw.Trim() == "" && titleRaw.Trim() == "") continue;
                 string gname = (iG >= 0 && iG < r.Count && r[iG].Trim() != "") ? r[iG].Trim() : Lang.T("取り込み");
                 if (!groupMap.TryGetValue(gname, out var grp))
                 {
@@ -152,8 +152,8 @@ namespace ClipStock
                 }
                 var s = new Snippet { Id = Util.NewId(), GroupId = grp.Id, Order = ord++, Updated = Util.Now() };
                 // The body is unescaped before its line endings are normalised to CRLF.
-                s.Body = Unescape(titleRaw).Replace("\r\n", "\n").Replace("\n", "\r\n");
-                s.Title = Unescape(subRaw);
+                s.Body = Unescape(bodyRaw).Replace("\r\n", "\n").Replace("\n", "\r\n");
+                s.Title = Unescape(titleRaw);
                 db.Snippets.Add(s);
             }
             return db;
