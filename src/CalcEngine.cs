@@ -12,8 +12,8 @@ namespace ClipStock {
 		/// </summary>
 		public static string Normalize (string expr) {
 			StringBuilder sb = new StringBuilder ();
-			foreach (char ch0 in expr ?? "") {
-				char c = ch0;
+			foreach (char raw in expr ?? "") {
+				char c = raw;
 				if (c >= '\uFF10' && c <= '\uFF19')
 					c = (char)('0' + (c - '\uFF10'));
 				switch (c) {
