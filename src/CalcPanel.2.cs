@@ -285,7 +285,7 @@ namespace ClipStock
         string ResultAsExpr()
         {
             if (!hasResult) return "";
-            bool exact; string s = lastResult.ToDecimalString(12, out exact);
+            bool exact; string s = lastResult.ToDecimalString(CalcEngine.DisplayDecimals, out exact);
             // A negative answer is wrapped in parentheses, so pressing "×" after "-5" gives
             // "(-5)*" and not "-5*", and "-" after it does not read as a double minus.
             if (exact) return s.StartsWith("-") ? "(" + s + ")" : s;
@@ -324,7 +324,7 @@ namespace ClipStock
                 RefreshHistory();
                 string result = ResultText(v);
                 if (CopyText != null) CopyText(result);
-                Say("＝ 答え「" + result + "」をコピーしました" + (exact ? "（Ctrl+V で貼れます）" : "（割り切れないため小数" + 12 + "桁で四捨五入）"), true);
+                Say("＝ 答え「" + result + "」をコピーしました" + (exact ? "（Ctrl+V で貼れます）" : "（割り切れないため小数" + CalcEngine.DisplayDecimals + "桁で四捨五入）"), true);
             }
             catch (CalcException ex) { error = ex.Message; }
             Redraw();
@@ -390,8 +390,8 @@ namespace ClipStock
         // 取り込んだ入金額を、そのまま続けて計算できる式として置く
         public void FeedAmount(Fraction amount, string code)
         {
-            bool exact; string d = amount.ToDecimalString(12, out exact);
-            expr = d; justEvaluated = false; hasResult = false; error = null;
+            bool exact; expr = amount.ToDecimalString(CalcEngine.DisplayDecimals, out exact);
+            justEvaluated = false; hasResult = false; error = null;
             if (Settings != null)
             {
                 // A foreign currency amount sets the rate bar to convert from that currency. A JPY

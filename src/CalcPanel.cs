@@ -292,7 +292,7 @@ namespace ClipStock
         {
             if (!hasResult) return "";
             bool exact;
-            string s = lastResult.ToDecimalString(12, out exact);
+            string s = lastResult.ToDecimalString(CalcEngine.DisplayDecimals, out exact);
             // A negative result is wrapped in parentheses so a following operator gives "(-3)*"
             // rather than a string led by a bare sign. A result that does not terminate within 12
             // decimals becomes "(num/den)", so continuing keeps the exact value, e.g. 1/3 gives
@@ -336,7 +336,7 @@ namespace ClipStock
                 // 答えは貼り付けずにコピーだけしておく
                 string outText = ResultText(r);
                 if (CopyText != null) CopyText(outText);
-                Say(Lang.T("＝ 答え「") + outText + Lang.T("」をコピーしました") + (exact ? Lang.T("（Ctrl+V で貼れます）") : Lang.T("（割り切れないため小数") + 12 + Lang.T("桁で四捨五入）")), true);
+                Say(Lang.T("＝ 答え「") + outText + Lang.T("」をコピーしました") + (exact ? Lang.T("（Ctrl+V で貼れます）") : Lang.T("（割り切れないため小数") + CalcEngine.DisplayDecimals + Lang.T("桁で四捨五入）")), true);
             }
             catch (CalcException ex)
             {
@@ -423,8 +423,7 @@ namespace ClipStock
         {
             bool exact;
             // The amount is rounded to 12 decimals, and the exactness flag is not used.
-            string s = amount.ToDecimalString(12, out exact);
-            expr = s;
+            expr = amount.ToDecimalString(CalcEngine.DisplayDecimals, out exact);
             justEvaluated = false; hasResult = false; error = null;
             if (Settings != null)
             {
