@@ -159,16 +159,16 @@ namespace ClipStock
             // The tape is capped just over 300 characters. Every key except C, ⌫, and = is refused
             // past that.
             if (expr.Length > 300) { Say("式が長すぎます", true); return; }
-            char c0 = t[0];
+            char key = t[0];
 
             // 数字
-            if (char.IsDigit(c0))
+            if (char.IsDigit(key))
             {
                 if (justEvaluated) { expr = ""; justEvaluated = false; }
                 expr += t;
             }
             // 小数点（直前の数に点があるなら追加しない）
-            else if (c0 == '.')
+            else if (key == '.')
             {
                 if (justEvaluated) { expr = ""; justEvaluated = false; }
                 int i = expr.Length - 1;
@@ -181,50 +181,50 @@ namespace ClipStock
                 expr += (expr.Length == 0 || !char.IsDigit(expr[expr.Length - 1])) ? "0." : ".";
             }
             // 演算子（末尾の演算子は差し替える。先頭の − だけ認める）
-            else if (IsOp(c0))
+            else if (IsOp(key))
             {
                 // After "=", an operator carries the answer forward (1000+200=+30 becomes
                 // 1200+30), while a digit, ".", or "(" starts a new tape.
                 if (justEvaluated) { expr = ResultAsExpr(); justEvaluated = false; }
-                if (expr.Length == 0) { if (c0 == '-') expr = "-"; Redraw(); return; }
+                if (expr.Length == 0) { if (key == '-') expr = "-"; Redraw(); return; }
                 char last = expr[expr.Length - 1];
                 if (IsOp(last))
                 {
                     // Only after * or / does a following minus stay as the sign of the next
                     // number. After + or - the trailing operators are replaced instead.
-                    if (c0 == '-' && (last == '*' || last == '/')) expr += "-";   // 2 × −3 のような数あと記号
+                    if (key == '-' && (last == '*' || last == '/')) expr += "-";   // 2 × −3 のような数あと記号
                     else
                     {
                         // After "(" only the sign stays, so "(-" followed by "*" keeps its minus.
-                        if (c0 != '-' && expr.TrimEnd('+', '-', '*', '/').EndsWith("(")) return;
+                        if (key != '-' && expr.TrimEnd('+', '-', '*', '/').EndsWith("(")) return;
                         expr = expr.TrimEnd('+', '-', '*', '/');
                         // If trimming empties the tape (for example "-" followed by "+"), only a
                         // new minus may start it again, matching the rule that only a leading
                         // minus is allowed.
-                        if (expr.Length == 0) { if (c0 == '-') expr = "-"; Redraw(); return; }
-                        expr += c0;
+                        if (expr.Length == 0) { if (key == '-') expr = "-"; Redraw(); return; }
+                        expr += key;
                     }
                 }
                 else
                 {
                     // After "(" only a sign may follow, so "(*" can never be built.
-                    if (last == '(' && c0 != '-') return;
-                    expr += c0;
+                    if (last == '(' && key != '-') return;
+                    expr += key;
                 }
             }
             // %（計算式のその場で、その数に対する割合。20% ＝ 0.2）
-            else if (c0 == '%')
+            else if (key == '%')
             {
                 if (justEvaluated) { expr = ResultAsExpr(); justEvaluated = false; }
                 if (expr.Length > 0 && (char.IsDigit(expr[expr.Length - 1]) || expr[expr.Length - 1] == ')')) expr += "%";
             }
             // 括弧
-            else if (c0 == '(')
+            else if (key == '(')
             {
                 if (justEvaluated) { expr = ""; justEvaluated = false; }
                 expr += "(";
             }
-            else if (c0 == ')')
+            else if (key == ')')
             {
                 int depth = 0;
                 foreach (char ch in expr) { if (ch == '(') depth++; else if (ch == ')') depth--; }

@@ -171,13 +171,13 @@ namespace ClipStock
             // The 300-character cap applies only to keys that add text. C, ⌫ and = are handled
             // before it.
             if (expr.Length > 300) { Say(Lang.T("式が長すぎます"), true); return; }
-            char f = t[0];
-            if (char.IsDigit(f))
+            char key = t[0];
+            if (char.IsDigit(key))
             {
                 if (justEvaluated) { expr = ""; justEvaluated = false; }
                 expr += t;
             }
-            else if (f == '.')
+            else if (key == '.')
             {
                 if (justEvaluated) { expr = ""; justEvaluated = false; }
                 // いま打ち込んでいる数に . があれば追加しない
@@ -189,48 +189,48 @@ namespace ClipStock
                 // A point with no digit before it starts "0.", e.g. "5+" becomes "5+0.".
                 expr += (expr.Length == 0 || !char.IsDigit(expr[expr.Length - 1])) ? "0." : ".";
             }
-            else if (IsOp(f))
+            else if (IsOp(key))
             {
                 // An operator pressed right after "=" continues from the result; a digit, point or
                 // "(" starts a new expression.
                 if (justEvaluated) { expr = ResultAsExpr(); justEvaluated = false; }
-                if (expr.Length == 0) { if (f == '-') expr = "-"; Redraw(); return; }
+                if (expr.Length == 0) { if (key == '-') expr = "-"; Redraw(); return; }
                 char last = expr[expr.Length - 1];
                 if (IsOp(last))
                 {
                     // 2つ目の演算子は末尾の演算子を置き換える（ただし × ÷ の後の - は符号として足す）
-                    if (f == '-' && (last == '*' || last == '/')) { expr += "-"; }
+                    if (key == '-' && (last == '*' || last == '/')) { expr += "-"; }
                     else
                     {
                         // Stripping every trailing operator turns "5*-" plus "+" into "5+". If
                         // nothing is left but a leading sign, expr becomes empty, and only "-" can
                         // start it again. After "(" only the sign stays, so "(-" keeps its minus.
-                        if (f != '-' && expr.TrimEnd('+', '-', '*', '/').EndsWith("(")) return;
+                        if (key != '-' && expr.TrimEnd('+', '-', '*', '/').EndsWith("(")) return;
                         expr = expr.TrimEnd('+', '-', '*', '/');
-                        if (expr.Length == 0) { if (f == '-') expr = "-"; Redraw(); return; }
-                        expr += f;
+                        if (expr.Length == 0) { if (key == '-') expr = "-"; Redraw(); return; }
+                        expr += key;
                     }
                 }
                 else
                 {
                     // Right after "(" only a minus, as a sign, is accepted.
-                    if (last == '(' && f != '-') return;
-                    expr += f;
+                    if (last == '(' && key != '-') return;
+                    expr += key;
                 }
             }
-            else if (f == '%')
+            else if (key == '%')
             {
                 if (justEvaluated) { expr = ResultAsExpr(); justEvaluated = false; }
                 // Percent only follows a digit or ")".
                 if (expr.Length > 0 && (char.IsDigit(expr[expr.Length - 1]) || expr[expr.Length - 1] == ')'))
                     expr += "%";
             }
-            else if (f == '(')
+            else if (key == '(')
             {
                 if (justEvaluated) { expr = ""; justEvaluated = false; }
                 expr += "(";
             }
-            else if (f == ')')
+            else if (key == ')')
             {
                 int depth = 0;
                 foreach (char c in expr) { if (c == '(') depth++; else if (c == ')') depth--; }
@@ -364,8 +364,8 @@ namespace ClipStock
             resultText = "0";
             if (justEvaluated && hasResult)
             {
-                bool e2; string d2 = CalcEngine.Format(lastResult, true, out e2);
-                resultText = (e2 ? "" : "≈") + d2;
+                bool exact; string disp = CalcEngine.Format(lastResult, true, out exact);
+                resultText = (exact ? "" : "≈") + disp;
                 return;
             }
             if (expr.Length == 0) return;
@@ -385,7 +385,7 @@ namespace ClipStock
             foreach (char c in trimmed) { if (c == '(') depth++; else if (c == ')') depth--; }
             trimmed += new string(')', Math.Max(0, depth));
             // Display always uses separators, whatever the paste setting.
-            try { if (trimmed.Length > 0) { bool e2; string d2 = CalcEngine.Format(CalcEngine.Evaluate(trimmed), true, out e2); resultText = (e2 ? "" : "≈") + d2; } }
+            try { if (trimmed.Length > 0) { bool exact; string disp = CalcEngine.Format(CalcEngine.Evaluate(trimmed), true, out exact); resultText = (exact ? "" : "≈") + disp; } }
             catch (CalcException) { resultText = ""; }
         }
 
@@ -586,9 +586,9 @@ namespace ClipStock
             return true;
         }
 
-        public void CopyResult() { string a, b; if (Current(out a, out b)) Deliver(b, Lang.T("答え")); }
-        public void CopyExpr() { string a, b; if (Current(out a, out b)) Deliver(a, Lang.T("式")); }
-        public void CopyBoth() { string a, b; if (Current(out a, out b)) Deliver(a + " = " + b, Lang.T("式＝答え")); }
+        public void CopyResult() { string exprText, resultText; if (Current(out exprText, out resultText)) Deliver(resultText, Lang.T("答え")); }
+        public void CopyExpr() { string exprText, resultText; if (Current(out exprText, out resultText)) Deliver(exprText, Lang.T("式")); }
+        public void CopyBoth() { string exprText, resultText; if (Current(out exprText, out resultText)) Deliver(exprText + " = " + resultText, Lang.T("式＝答え")); }
 
         void Deliver(string text, string what)
         {
