@@ -246,15 +246,15 @@ public class RateBar : Panel {
         paste2 = unit + RateService.Round(RateService.Convert(src, perYen, toForeign, -fee), dec, bar.Owner.CommasOn);
       }
 
-      string v1 = have ? (toForeign ? cur.Code + " " : "") + plain + (toForeign ? "" : " 円") : null;
-      DrawRow(g, row1, hover == 0 && have, fromCode + " → " + toCode, v1, left, right, false);
+      string row1Text = have ? (toForeign ? cur.Code + " " : "") + plain + (toForeign ? "" : " 円") : null;
+      DrawRow(g, row1, hover == 0 && have, fromCode + " → " + toCode, row1Text, left, right, false);
 
       // A positive fee is shown as a deduction. A negative fee is shown as an add-on, with its
       // minus sign stripped.
       string feeMark = fee.IsZero ? "手数料 0%"
         : (fee.Num.Sign > 0 ? "手数料 " + feeText + "% 引き" : "手数料 " + feeText.TrimStart('-') + "% 上乗せ");
-      string v2 = have ? (toForeign ? cur.Code + " " : "") + after + (toForeign ? "" : " 円") : "—";
-      DrawRow(g, row2, hover == 1 && have, feeMark, v2, left, right, true);
+      string row2Text = have ? (toForeign ? cur.Code + " " : "") + after + (toForeign ? "" : " 円") : "—";
+      DrawRow(g, row2, hover == 1 && have, feeMark, row2Text, left, right, true);
       // 「手数料 3% 引き」の手数料部分に点線（＝設定（クリック）できる箇所）
       Size fm = TextRenderer.MeasureText(feeMark, Theme.SmallFont);
       // The clickable fee area covers the label text plus 8 px of padding, starting at the label's

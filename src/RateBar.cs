@@ -279,15 +279,15 @@ namespace ClipStock
                     paste1 = prefix + RateService.Round(conv, dec, bar.Owner.CommasOn);
                     paste2 = prefix + RateService.Round(withFee, dec, bar.Owner.CommasOn);
                 }
-                // A null v1 makes DrawRow show the input hint. Row 2 shows a dash instead.
-                string v1 = has ? (toForeign ? c.Code + " " : "") + plain + (toForeign ? "" : Lang.T(" 円")) : null;
-                string v2 = has ? (toForeign ? c.Code + " " : "") + net + (toForeign ? "" : Lang.T(" 円")) : "—";
-                DrawRow(g, row1, hover == 0 && has, from + " → " + to, v1, left, right, false);
+                // A null row1Text makes DrawRow show the input hint. Row 2 shows a dash instead.
+                string row1Text = has ? (toForeign ? c.Code + " " : "") + plain + (toForeign ? "" : Lang.T(" 円")) : null;
+                string row2Text = has ? (toForeign ? c.Code + " " : "") + net + (toForeign ? "" : Lang.T(" 円")) : "—";
+                DrawRow(g, row1, hover == 0 && has, from + " → " + to, row1Text, left, right, false);
 
                 string feeLabel = fee.IsZero ? Lang.T("手数料 0%")
                     : toForeign ? Lang.T("手数料 ") + feeText + Lang.T("% 込みの売値")
                     : Lang.T("手数料 ") + feeText + Lang.T("% 引きの受取額");
-                DrawRow(g, row2, hover == 1 && has, feeLabel, v2, left, right, true);
+                DrawRow(g, row2, hover == 1 && has, feeLabel, row2Text, left, right, true);
 
                 Size ls = TextRenderer.MeasureText(feeLabel, Theme.SmallFont);
                 feeRect = new Rectangle(row2.X + 4, row2.Y, ls.Width + 8, row2.Height);
@@ -307,7 +307,7 @@ namespace ClipStock
                 string when = RateService.UpdatedUtc > DateTime.MinValue ? RateService.UpdatedUtc.ToLocalTime().ToString("M/d HH:mm") : "";
                 // A rate combined with a LastError means an earlier rate is being shown, and it is
                 // marked as the previous one.
-                string info = "1 " + c.Code + " = " + yenPer + Lang.T("円  ") + when + Lang.T("時点  ") + "ExchangeRate-API" + (RateService.LastError != null ? Lang.T("（前回分）") : "");
+                string info = "1 " + c.Code + " = " + yenPer + Lang.T("円  ") + when + Lang.T("時点  ") + RateService.SourceName + (RateService.LastError != null ? Lang.T("（前回分）") : "");
                 TextRenderer.DrawText(g, info, Theme.SmallFont, row3, hover == 2 ? Theme.Text : Theme.SubText, left);
             }
 
