@@ -119,7 +119,7 @@ public static class RateService {
       if (neg) mant = mant.Substring(1);
       // Only plain digits with an optional single fraction part pass. Any failure to parse,
       // including a null input, returns false with v set to 0.
-      if (!System.Text.RegularExpressions.Regex.IsMatch(mant, "^[0-9]+(\\.[0-9]+)?$") || Math.Abs(exp) > 30)
+      if (!Regex.IsMatch(mant, "^[0-9]+(\\.[0-9]+)?$") || Math.Abs(exp) > 30)
         return false;
       v = Fraction.Parse(mant);
       if (exp > 0) v = v * Fraction.FromInt(BigInteger.Pow(10, exp));
