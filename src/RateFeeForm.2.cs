@@ -33,10 +33,10 @@ public class RateFeeForm : DqForm {
       n.DecimalPlaces = 2;
       n.Increment = 0.5m;
       n.Location = new Point(330, y);
-      decimal cur0;
+      decimal fee;
       // An unparsable stored fee leaves the box at its initial value.
-      if (decimal.TryParse(s.GetFee(cur.Code), NumberStyles.Number, CultureInfo.InvariantCulture, out cur0))
-        n.Value = Math.Max(n.Minimum, Math.Min(n.Maximum, cur0));
+      if (decimal.TryParse(s.GetFee(cur.Code), NumberStyles.Number, CultureInfo.InvariantCulture, out fee))
+        n.Value = Math.Max(n.Minimum, Math.Min(n.Maximum, fee));
       host.Controls.Add(n);
       Label pct = Dq.Label("% 引き", false);
       pct.Location = new Point(425, y + 4);

@@ -45,8 +45,8 @@ namespace ClipStock
                 y += 30;
             }
 
-            Btn(this, Lang.T("キャンセル"), 300, 556, (a, z) => DialogResult = DialogResult.Cancel);
-            Btn(this, Lang.T("保存"), 410, 556, (a, z) => Save());
+            Btn(this, Lang.T("キャンセル"), 300, 556, (sender, e) => DialogResult = DialogResult.Cancel);
+            Btn(this, Lang.T("保存"), 410, 556, (sender, e) => Save());
         }
 
         private void Save()
