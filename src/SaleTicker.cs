@@ -128,8 +128,8 @@ namespace ClipStock
                 // These widths must add up the same way as DrawChip's offsets. A part changed in
                 // one place and not the other will overflow or leave gaps.
                 int w = Theme.Px(12)
-                      + Tw(p[0], BadgeFont) + Theme.Px(10) + Tw(p[1], SmallFont) + Theme.Px(5)
-                      + Tw(p[2], Theme.SmallFont) + Theme.Px(6) + Tw(p[3], SmallFont) + Theme.Px(6) + Tw(p[4], LinkFont)
+                      + TextWidth(p[0], BadgeFont) + Theme.Px(10) + TextWidth(p[1], SmallFont) + Theme.Px(5)
+                      + TextWidth(p[2], Theme.SmallFont) + Theme.Px(6) + TextWidth(p[3], SmallFont) + Theme.Px(6) + TextWidth(p[4], LinkFont)
                       + Theme.Px(12);
                 chips.Add(new Rectangle(x, gap, w, ch));
                 x += w + pad;
@@ -137,7 +137,7 @@ namespace ClipStock
             setWidth = x;
         }
 
-        private static int Tw(string s, Font f)
+        private static int TextWidth(string s, Font f)
         {
             return TextRenderer.MeasureText(s, f, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width;
         }
@@ -209,7 +209,7 @@ namespace ClipStock
             int x = r.X + Theme.Px(8);
             int cy = r.Y + r.Height / 2;
 
-            int bw = Tw(p[0], BadgeFont) + Theme.Px(8);
+            int bw = TextWidth(p[0], BadgeFont) + Theme.Px(8);
             int bh = Math.Min(r.Height - 6, Theme.Px(16));
             Rectangle br = new Rectangle(x, cy - bh / 2, bw, bh);
             Color fill = s.Mall == "rakuten" ? Color.FromArgb(0xBF, 0x00, 0x00)
@@ -237,7 +237,7 @@ namespace ClipStock
 
         private static int DrawPart(Graphics g, string t, Font f, Color col, int x, Rectangle r, TextFormatFlags fl)
         {
-            int w = Tw(t, f);
+            int w = TextWidth(t, f);
             TextRenderer.DrawText(g, t, f, new Rectangle(x, r.Y, w + 2, r.Height), col, fl);
             return x + w;
         }
