@@ -147,11 +147,11 @@ namespace ClipStock {
         private void BuildKey() {
             Panel p = Page("key");
             // 保存形から、欄に出す分を決める
-            string main1 = "", mouseBtn = "";
+            string mainKey = "", mouseBtn = "";
             // In the stored key list, "mouse:" entries go to the mouse choice, and only the first
             // other key is shown; any further keys are dropped on the next save.
             foreach (string k in s.Hotkeys) {
-                if (k.StartsWith("mouse:")) mouseBtn = k; else if (main1 == "") main1 = k;
+                if (k.StartsWith("mouse:")) mouseBtn = k; else if (mainKey == "") mainKey = k;
             }
             DqWindow w = PWin(p, "呼び出しキー", 0, 236);
             At(w, Dq.Label("▶こぴぺ を呼び出すキー", false), 16, 24);
@@ -164,11 +164,11 @@ namespace ClipStock {
             hkMain = At(w, new HotkeyBox(), 40, 140); hkMain.Width = 260;
             // Double-tap values and the empty value map straight to a choice; anything else is
             // taken as a key combination for the hotkey box.
-            if (main1.StartsWith("double:") || main1 == "") {
-                chKey.SelectedValue = main1;
+            if (mainKey.StartsWith("double:") || mainKey == "") {
+                chKey.SelectedValue = mainKey;
             } else {
                 chKey.SelectedValue = "combo";
-                hkMain.SetValue(main1);
+                hkMain.SetValue(mainKey);
             }
             // Clicking into the hotkey box selects "combo", so a key typed there is the one saved.
             hkMain.Enter += delegate { chKey.SelectedValue = "combo"; };

@@ -178,13 +178,13 @@ namespace ClipStock
             var p = Page("key");
 
             // ▶こぴぺ の呼び出しキー: 2回押し / ホットキー欄の値 / （なし）。
-            string hkM = "", hkC = "";
+            string mainKey = "", mouseBtn = "";
             // A "mouse:" entry fills the mouse choice, and the last one wins. The first other
             // entry becomes the main key. Further non-mouse entries are not shown and are dropped
             // on save.
             foreach (string keyStr in s.Hotkeys)
-                if (keyStr.StartsWith("mouse:")) hkC = keyStr;
-                else if (hkM == "") hkM = keyStr;
+                if (keyStr.StartsWith("mouse:")) mouseBtn = keyStr;
+                else if (mainKey == "") mainKey = keyStr;
 
             var w1 = PWin(p, Lang.T("呼び出しキー"), 0, 236);
             At(w1, Dq.Label(Lang.T("▶こぴぺ を呼び出すキー"), false), 16, 24);
@@ -200,8 +200,8 @@ namespace ClipStock
             hkMain.Width = 260;
             // "double:" values and the empty value match a choice directly. Anything else is shown
             // as a hotkey.
-            if (hkM.StartsWith("double:") || hkM == "") chKey.SelectedValue = hkM;
-            else { chKey.SelectedValue = "combo"; hkMain.SetValue(hkM); }
+            if (mainKey.StartsWith("double:") || mainKey == "") chKey.SelectedValue = mainKey;
+            else { chKey.SelectedValue = "combo"; hkMain.SetValue(mainKey); }
             // Clicking into the hotkey box switches the choice to hotkey.
             hkMain.Enter += delegate { chKey.SelectedValue = "combo"; };
             At(w1, Dq.Label(Lang.T("例: Insert / Ctrl+Shift+V など。欄をクリックしてキーを押します（Deleteで消去）。"), true), 16, 170);
@@ -216,7 +216,7 @@ namespace ClipStock
             chMouse.Add(Lang.T("使わない"), "");
             chMouse.Add(Lang.T("戻るボタン"), "mouse:XButton1");
             chMouse.Add(Lang.T("進むボタン"), "mouse:XButton2");
-            chMouse.SelectedValue = hkC;
+            chMouse.SelectedValue = mouseBtn;
             At(w2, Dq.Label(Lang.T("マウスのサイドボタンで呼び出せます（ブラウザの戻る/進むには使われなくなります）。"), true), 16, 60);
 
             // 連結モードのキー
@@ -520,14 +520,14 @@ namespace ClipStock
 
             // "combo" means the text in the hotkey box. An empty box is refused below rather than
             // saved as no key.
-            string keyM = chKey.SelectedValue == "combo" ? hkMain.Value : chKey.SelectedValue;
+            string mainKey = chKey.SelectedValue == "combo" ? hkMain.Value : chKey.SelectedValue;
             if (chKey.SelectedValue == "combo" && hkMain.Value == "")
             {
                 Dq.Message(this, Lang.T("ホットキーの欄でキーを押して指定してください。")); ShowPage("key");
                 return;
             }
             // Having neither a key nor a mouse button is allowed only after the user confirms.
-            if (string.IsNullOrEmpty(keyM) && chMouse.SelectedValue == "" &&
+            if (string.IsNullOrEmpty(mainKey) && chMouse.SelectedValue == "" &&
                 !Dq.Confirm(this, Lang.T("呼び出しキーが1つもありません。よろしいですか？\nタスクトレイのアイコンをクリックすれば表示できます。")))
                 return;
 
@@ -542,7 +542,7 @@ namespace ClipStock
             s.PauseOnStart = cPauseStart.Checked;
 
             s.Hotkeys = new List<string>();
-            if (!string.IsNullOrEmpty(keyM)) s.Hotkeys.Add(keyM);
+            if (!string.IsNullOrEmpty(mainKey)) s.Hotkeys.Add(mainKey);
             if (chMouse.SelectedValue != "") s.Hotkeys.Add(chMouse.SelectedValue);
             s.DoubleTapMs = (int)nTap.Value;
             s.ConcatHotkey = hkConcat.Value;
