@@ -508,8 +508,8 @@ namespace ClipStock
             bool movedSnippets = !string.Equals(newDir, Path.GetFullPath(s.DataDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
             if (movedSnippets)
             {
-                bool dest = File.Exists(Path.Combine(dir, "snippets.json"));
-                string msg = dest
+                bool hasOld = File.Exists(Path.Combine(dir, "snippets.json"));
+                string msg = hasOld
                     ? Lang.T("保存先を「") + dir + Lang.T("」に変えますか？\nそこにある定型文と、今の定型文を統合します。")
                     : Lang.T("保存先を「") + dir + Lang.T("」に変えますか？\n今の定型文をそちらへコピーします（元の場所にも残ります）。");
                 // Declining here saves nothing at all.
@@ -584,7 +584,7 @@ namespace ClipStock
             {
                 // The old in-memory snippet set is kept before ReopenStores replaces it, so it can
                 // be merged into the new store afterwards.
-                SnippetDb merge = main.Snips.Db;
+                SnippetDb oldDb = main.Snips.Db;
                 string imgOld = main.Snips.ImageDir;
                 string histOld = main.Hist.Dir;
                 main.Snips.Save();
@@ -596,7 +596,7 @@ namespace ClipStock
                 s.HistoryDir = newH;
                 main.ReopenStores();
                 CopyDir(imgOld, main.Snips.ImageDir);
-                main.Snips.ImportMergeRaw(merge);
+                main.Snips.ImportMergeRaw(oldDb);
             }
             else if (movedHistory)
             {
