@@ -107,8 +107,7 @@ namespace ClipStock {
         private void ShowPage(string id) {
             foreach (KeyValuePair<string, Panel> kv in pages) kv.Value.Visible = kv.Key == id;
             foreach (DqButton b in navButtons) {
-                bool on = (string)b.Tag == id;
-                b.Selected = on; b.Invalidate();
+                b.Selected = (string)b.Tag == id; b.Invalidate();
             }
         }
 

@@ -124,8 +124,7 @@ namespace ClipStock
                 kv.Value.Visible = kv.Key == id;
             foreach (DqButton b in navButtons)
             {
-                bool sel = (string)b.Tag == id;
-                b.Selected = sel;
+                b.Selected = (string)b.Tag == id;
                 b.Invalidate();
             }
         }
