@@ -96,10 +96,10 @@ namespace ClipStock {
 			List<SnippetGroup> groups = main.Snips.Db.LiveGroups();
 			// Re-reads the tabs and assumes they come back in the same order as when the list was
 			// filled.
-			string g = groups[Math.Max(0, group.SelectedIndex)].Id;
+			string gid = groups[Math.Max(0, group.SelectedIndex)].Id;
 			// A snippet with order 0 keeps that order.
-			if (g != s.GroupId && s.Order > 0) s.Order = main.NextOrder(g); // 別のタブに移したら、そのタブの一番下へ
-			s.GroupId = g;
+			if (gid != s.GroupId && s.Order > 0) s.Order = main.NextOrder(gid); // 別のタブに移したら、そのタブの一番下へ
+			s.GroupId = gid;
 			s.Title = title.Text.Trim();
 			s.Body = body.Text;
 			// With no new image and no removal, the existing file is kept.
