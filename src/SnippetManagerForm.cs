@@ -427,9 +427,9 @@ namespace ClipStock
             var od = Environment.GetEnvironmentVariable("OneDrive");
             if (!string.IsNullOrEmpty(od) && Directory.Exists(od))
                 where.Add("OneDrive  " + Path.Combine(od, "ClipStock"), "cloud:" + Path.Combine(od, "ClipStock"));
-            var db = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Dropbox");
-            if (Directory.Exists(db))
-                where.Add("Dropbox  " + Path.Combine(db, "ClipStock"), "cloud:" + Path.Combine(db, "ClipStock"));
+            var dbx = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Dropbox");
+            if (Directory.Exists(dbx))
+                where.Add("Dropbox  " + Path.Combine(dbx, "ClipStock"), "cloud:" + Path.Combine(dbx, "ClipStock"));
             where.Add("このexeと同じフォルダ  " + Path.Combine(Util.ExeDir, "data"), "exe");
             where.Add("自分で選ぶ", "custom");
             path = At(w, Dq.TextBox(420), 16, 70 + where.Height + 6);
