@@ -30,7 +30,7 @@ namespace ClipStock {
 
 			var icon = new PictureBox { Image = Icons.Draw(40), SizeMode = PictureBoxSizeMode.Zoom,
 				Bounds = new Rectangle(20, 20, 40, 40) };
-			var msg = new System.Windows.Forms.Label { Text = text, Font = Dq.Font, ForeColor = Dq.Fg, BackColor = Color.Transparent,
+			var msg = new Label { Text = text, Font = Dq.Font, ForeColor = Dq.Fg, BackColor = Color.Transparent,
 				Bounds = new Rectangle(74, 22, cw - 94, Math.Max(40, sz.Height + 6)) };
 			Controls.Add(icon); Controls.Add(msg);
 

@@ -252,7 +252,7 @@ namespace ClipStock
             list.Size = new Size(586, 250);
             list.SelectedIndexChanged += delegate { ShowDetail(); };
             detail = At(win, Dq.Label("", true), 16, 328);
-            detail.AutoSize = false; detail.Size = new System.Drawing.Size(586, 40);
+            detail.AutoSize = false; detail.Size = new Size(586, 40);
 
             Btn(win, Lang.T("この時点に戻す"), 16, 372, delegate { Restore(); });
             Btn(win, Lang.T("今すぐバックアップ"), 230, 372, delegate { string p = main.Snips.ManualBackup(); Reload(); Dq.Message(this, Lang.T("バックアップしました。\n") + p); });
